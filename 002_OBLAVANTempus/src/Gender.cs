@@ -1,0 +1,13 @@
+namespace OBLAVAN.Tempus
+{
+    /// <summary>
+    /// Unspecified is the default value of 0.
+    /// </summary>
+    public enum Gender
+    {
+        Unspecified,
+        Male,
+        Female,
+        Mixed,
+    }
+}

@@ -1,0 +1,182 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Spreadsheet;
+
+namespace OBLAVAN.Tempus.IO.Excel
+{
+    public class CellReference : Reference
+    {
+        /// <summary>
+        /// Sheet prefix is optional and its quotes are each optional; dollar signs for absolute
+        /// references are accepted and dropped. The match is not anchored, so it can succeed on a
+        /// reference found inside longer text.
+        /// </summary>
+        private static Regex _referenceParser = new Regex(@"('?(?<sheet>[\w\s]+)'?!)?\$?(?<column>[A-Z]+)\$?(?<row>\d+)", RegexOptions.Compiled);
+
+        public static CellReference Parse(string text)
+        {
+            if (!TryParse(text, out var reference))
+                throw new System.FormatException($@"{text} is not a valid cell reference");
+
+            return reference;
+        }
+
+        public static bool TryParse(string text, out CellReference reference)
+        {
+            var match = _referenceParser.Match(text);
+
+            if (!match.Success)
+            {
+                reference = null;
+                return false;
+            }
+
+            // The full input text is kept as Reference, so a sheet-qualified or absolute input
+            // keeps that form when compared against cell references in Find.
+            reference = new CellReference(match.Groups["sheet"].Value, match.Groups["column"].Value, int.Parse(match.Groups["row"].Value), text);
+            return true;
+        }
+
+        private static int ParseColumnNumber(string columnName)
+        {
+            // letters in excel are base 26
+            var output = columnName.Aggregate(0, (total, x) => total * 26 + (x - 'A' + 1)) - 1;
+            return output;
+        }
+
+        /// <summary>
+        /// This function will take a zero based column number to its letters, such as 0 to A, 3 to D, 25 to Z, and 26 to AA
+        /// see: https://stackoverflow.com/questions/181596/how-to-convert-a-column-number-e-g-127-into-an-excel-column-e-g-aa
+        /// </summary>
+        public static string ColumnNumberToLetters(int column)
+        {
+            // Handled separately because the Log based digit count below is zero for column 0,
+            // which would produce an empty string.
+            if (column == 0)
+                return "A";
+
+            // logic borrowed from see: https://stackoverflow.com/questions/181596/how-to-convert-a-column-number-e-g-127-into-an-excel-column-e-g-aa
+            return new string(System.Linq.Enumerable.Range(0, (int)System.Math.Ceiling(System.Math.Log(column + 1, 26)))
+                .Select(x => (char)(ushort)(65 - x + column / System.Math.Pow(26, x) % 26))
+                .Reverse()
+                .ToArray());
+        }
+
+        public int Column { get; }
+        public string ColumnText => ColumnNumberToLetters(Column);
+        public int Row { get; }
+        public string Sheet { get; }
+
+        public string Reference { get; }
+
+        /// <summary>
+        /// Used only by TryParse; the column arrives as letters and is converted to the zero based
+        /// number.
+        /// </summary>
+        private CellReference(string sheet, string column, int row, string reference = null)
+        {
+            Sheet = sheet;
+            Column = ParseColumnNumber(column);
+            Row = row;
+            Reference = reference ?? $"{column}{row}";
+        }
+        
+        /// <summary>
+        /// Sheet stays null on this path, and the reference text is built without a sheet prefix,
+        /// so it matches the CellReference attribute stored in a sheet's cells.
+        /// </summary>
+        public CellReference(int column, int row, string reference = null)
+        {
+            Column = column;
+            Row = row;
+            Reference = reference ?? $"{ColumnNumberToLetters(column)}{row}";
+        }
+
+        /// <summary>
+        /// Creates a new reference without sheet or original text, so the result always uses the
+        /// plain column-row form.
+        /// </summary>
+        public CellReference AddRow(int rows = 1) => new CellReference(Column, Row + rows);
+        public CellReference AddColumn(int columns = 1) => new CellReference(Column + columns, Row);
+
+        public Cell Find(SheetData sheet)
+        {
+            var row = sheet.Elements<Row>().FirstOrDefault(x => x.RowIndex == Row);
+
+            if (row == null)
+                return null;
+
+            // Compares against Reference as given, so a reference parsed from text with a sheet
+            // name or dollar signs finds no cell here.
+            return row.Elements<Cell>().FirstOrDefault(x => x.CellReference == Reference);
+        }
+
+        /// <summary>
+        /// True when the cell or its row is absent as well as when it holds no value.
+        /// </summary>
+        public bool IsNull(SheetData data) => Find(data)?.CellValue?.Text is null;
+
+        public object GetValue(SheetData sheet, System.Type type)
+        {
+            var cell = Find(sheet);
+
+            // The typed branches throw when the cell is missing; only the fallback text path
+            // tolerates a null cell.
+            if (type == typeof(double))
+                return double.Parse(cell.CellValue.Text);
+
+            if (type == typeof(decimal))
+                return decimal.Parse(cell.CellValue.Text, System.Globalization.NumberStyles.Float);
+
+            if (type == typeof(System.DateTime))
+                return System.DateTime.FromOADate(int.Parse(cell.CellValue.Text));
+            
+            if (type == typeof(int))
+                return int.Parse(cell.CellValue.Text);
+
+            return cell?.CellValue?.Text;
+        }
+
+        /// <summary>
+        /// Writes the value's ToString form without setting a data type; requires the cell to
+        /// already exist.
+        /// </summary>
+        public void SetValue(SheetData sheet, object value)
+        {
+            var cell = Find(sheet);
+            cell.CellValue = new CellValue(value.ToString());
+        }
+        
+        public void SetValue(SheetData sheet, string value)
+        {
+            // nothing to do here
+            if (value is null)
+                return;
+
+            var cell = Find(sheet);
+            cell.DataType = new EnumValue<CellValues>(CellValues.InlineString);
+            // Appends the inline string instead of setting CellValue, so the cell must exist and
+            // any earlier inline string child stays in place.
+            cell.Append(new InlineString(new Text(value.ToString())));
+        }
+
+        public void SetValue(SheetData sheet, System.DateTime value)
+        {
+            var cell = Find(sheet);
+            cell.DataType = new EnumValue<CellValues>(CellValues.Date);
+            cell.CellValue = new CellValue(value);
+        }
+
+        /// <summary>
+        /// Drops the sheet and any dollar signs, giving the form cells use inside their own sheet.
+        /// </summary>
+        public string RelativeToSheet => $"{ColumnText}{Row}";
+
+        public override string ToString()
+        {
+            return Reference;
+        }
+    }
+}

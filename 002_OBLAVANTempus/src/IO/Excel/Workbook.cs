@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+
+using Spin.Pillars.FileSystem;
+
+namespace OBLAVAN.Tempus.IO.Excel {
+    public class Workbook {
+        internal SpreadsheetDocument Document { get; private set; }
+
+        private SharedStringTable _sharedStrings;
+
+        /// <summary>
+        /// The workbook is left non-writable in this path even when the stream was opened with
+        /// writable set to true.
+        /// </summary>
+        public static Workbook Open(System.IO.Stream stream, bool writable = false) {
+            var workbook = new Workbook(SpreadsheetDocument.Open(stream, writable));
+            return workbook;
+        }
+
+        /// <summary>
+        /// Open a workbook from the filesystem.
+        /// </summary>
+        public static Workbook Open(File file, bool writable = false) {
+            var workbook = new Workbook(file, writable);
+            workbook.Open();
+            return workbook;
+        }
+
+        public Workbook(SpreadsheetDocument document) {
+            Document = document;
+            Writable = false;
+            // Throws when the workbook has no shared string table part.
+            _sharedStrings = Document.WorkbookPart.GetPartsOfType<SharedStringTablePart>().First().SharedStringTable;
+        }
+
+        public Workbook(File file, bool writable) {
+            File = file;
+            Writable = writable;
+        }
+
+        public File File { get; }
+
+        public bool Writable { get; }
+
+        private void Open() {
+            Document = SpreadsheetDocument.Open(File.PathedName, Writable);
+            _sharedStrings = Document.WorkbookPart.GetPartsOfType<SharedStringTablePart>().First().SharedStringTable;
+        }
+
+        internal bool TryFindSheet(string name, out SheetData sheet) {
+            return (sheet = FindSheet(name)) != null;
+        }
+
+        internal SheetData FindSheet(string name, bool caseSensitive = false) {
+            // Only the search text is upper-cased; with the default case-insensitive compare that
+            // makes no difference, but a case-sensitive search only finds upper-case sheet names.
+            StringValue sheet_id = Document.WorkbookPart.Workbook.Descendants<Sheet>().FirstOrDefault(x => string.Compare(x.Name, name.ToUpper(), !caseSensitive) == 0)?.Id;
+
+            if (sheet_id is null)
+                return null;
+
+            if (Document.WorkbookPart.GetPartById(sheet_id) is not WorksheetPart worksheet)
+                return null;
+
+            // A sheet whose part is not a worksheet, such as a chart sheet, gives null.
+            return worksheet.Worksheet.Elements<SheetData>().First();
+        }
+
+        internal IEnumerable<string> ReadTableColumnHeaders(SheetData data, int columnOffset = 0, int rowOffset = 0) {
+            // Counts stored rows, not row numbers, so blank rows missing from the file are not
+            // counted by rowOffset; First throws when no row remains.
+            var row = data.Elements<Row>().Skip(rowOffset).First();
+            // Skips stored cells, so an empty cell absent from the file shifts every later header
+            // left.
+            return row.Elements<Cell>().Skip(columnOffset).Select(y => ReadCellValue(y));
+        }
+
+        internal IEnumerable<IEnumerable<string>> ReadTable(SheetData data, int columns, int columnOffset, int rowOffset = 0) {
+            var output = data.Elements<Row>()
+                .Skip(rowOffset)
+                .TakeWhile(x => !RowIsEmpty(x, columns, columnOffset))
+                .Select(x => EnumerateCells(x, columnOffset, columns));
+
+            return output;
+        }
+
+        private static bool RowIsEmpty(Row row, int cells, int cellOffset = 0) {
+            return row.Elements<Cell>().Skip(cellOffset).Take(cells).All(x => string.IsNullOrWhiteSpace(x.CellValue?.Text));
+        }
+
+        private string ReadCellValue(Cell cell) {
+            // value is index based on the keys of the shared string table
+            return cell.DataType?.Value == CellValues.SharedString
+                ? _sharedStrings.ElementAt(int.Parse(cell.CellValue.Text)).InnerText
+                : cell.CellValue?.Text;
+        }
+
+        private IEnumerable<string> EnumerateCells(Row row, int offset, int count) {
+            // ToDictionary throws if two cells in a row share a reference.
+            var lookup = row.Elements<Cell>().ToDictionary(x => x.CellReference, x => ReadCellValue(x));
+            var reference = new CellReference(0, (int)row.RowIndex);
+
+            var output = Enumerable.Range(offset, count)
+                .Select(x => lookup.TryGetValue(reference.AddColumn(x).Reference, out var value)
+                    ? value
+                    : null);
+
+            return output;
+        }
+
+        /// <summary>
+        /// Gets a specific cell from the document
+        /// </summary>
+        public Cell FindCell(string reference) {
+            return FindCell(CellReference.Parse(reference));
+        }
+
+        /// <summary>
+        /// Gets a specific cell from the document
+        /// </summary>
+        public Cell FindCell(CellReference reference) {
+            if (reference.Sheet is null)
+                throw new ArgumentException($@"Cell Reference must have Sheet Value", nameof(reference));
+
+            var sheet = FindSheet(reference.Sheet);
+            // First throws when the row or cell is not present, instead of returning null.
+            var row = sheet.Elements<Row>().First(x => (x.RowIndex ?? 0) == reference.Row);
+            var cell = row.Elements<Cell>().First(x => x.CellReference == reference.RelativeToSheet);
+
+            return cell;
+        }
+
+        /// <summary>
+        /// Reads the named ranges from the document where the first item is the name and the second item is the cell reference.
+        /// </summary>
+        public IEnumerable<(string, string)> GetNamedRanges() {
+
+            if (Document.WorkbookPart.Workbook.DefinedNames is DefinedNames name_ranges) {
+
+                foreach (var range in name_ranges) {
+                    // The text of a defined name is its formula, usually a sheet-qualified cell or
+                    // row reference.
+                    DefinedName value = (DefinedName)range;
+                    yield return (value.Name.Value, value.Text);
+                }
+            }
+        }
+    }
+}
