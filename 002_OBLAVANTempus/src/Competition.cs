@@ -1,13 +1,11 @@
 using Spin.Pillars.FileSystem;
 using Spin.Pillars.FileSystem.OS;
-using Spin.Pillars.Packaging.Zip;
 
 using OBLAVAN.FinishLynx;
 using OBLAVAN.Tempus.Config;
 using OBLAVAN.Tempus.IO;
 using OBLAVAN.Tempus.IO.Excel;
 using OBLAVAN.Tempus.IO.Excel.Finals;
-using OBLAVAN.Tempus.IO.Lynx;
 using OBLAVAN.Tempus.Metrics;
 namespace OBLAVAN.Tempus;
 
@@ -113,9 +111,9 @@ public class Competition : ISerializable, IInheritable<Rules>
       out DocumentFormat.OpenXml.Spreadsheet.SheetData? skaters
    )
    {
-      workbook = new(file, readOnly: false);
-      divisions = workbook.FindSheet("Divisions", throwIfNotFound: false);
-      skaters = workbook.FindSheet("Skaters", throwIfNotFound: false);
+      workbook = new(file, writable: true);
+      divisions = workbook.FindSheet("Divisions");
+      skaters = workbook.FindSheet("Skaters");
 
       return divisions != null
           && skaters != null;
@@ -334,8 +332,8 @@ public class Competition : ISerializable, IInheritable<Rules>
       => JsonSerializer.Serialize
       (
          this,
-         serializationVersion: SERIALIZATION_VERSION,
-         syncRevision: revision ?? Guid.NewGuid()
+         version: SERIALIZATION_VERSION,
+         revision: revision ?? Guid.NewGuid()
       );
 
    /// <summary>
@@ -455,9 +453,9 @@ public class Competition : ISerializable, IInheritable<Rules>
    {
       foreach (var distance in this.Events.OfType<Formats.Progression.ProgressionRound>().Select(x => x.Distance)
          .Distinct())
-         distance.RankSkaters(recalculateTimes: false);
+         distance.RankSkaters(updateDivision: false);
 
       foreach (var division in this.Formats.OfType<Formats.Progression.ProgressionFormat>().SelectMany(x => x.Divisions))
-         division.RankSkaters(limit: null);
+         division.RankSkaters(distance: null);
    }
 }

@@ -163,7 +163,7 @@ public class Divisions : List<Division>
    /// </summary>
    public Division? FindOrDefault(String text, Gender gender)
    {
-      if (gender != Gender.Unknown)
+      if (gender != Gender.Unspecified)
          return this.FirstOrDefault(x => x.Name == text && x.Gender == gender)
              ?? this.FirstOrDefault(x => x.Name == text && x.Gender == Gender.Mixed);
 
@@ -216,7 +216,7 @@ public class Divisions : List<Division>
 
       division       = new Division(this.Competition, text);
 
-      if (gender != Gender.Unknown)
+      if (gender != Gender.Unspecified)
          division.Gender = gender;
 
       this.Add(division);

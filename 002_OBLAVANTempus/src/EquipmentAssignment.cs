@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using SuperGenes;
 using OBLAVAN.Tempus.IO;
 
 namespace OBLAVAN.Tempus

@@ -1,4 +1,3 @@
-using SuperGenes;
 using System.Collections.Generic;
 using OBLAVAN.Tempus.IO;
 

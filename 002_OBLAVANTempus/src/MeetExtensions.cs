@@ -1,5 +1,3 @@
-using SuperGenes;
-using SuperGenes.Standard;
 using System;
 using System.Collections.Generic;
 using System.Linq;

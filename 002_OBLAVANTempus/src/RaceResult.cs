@@ -111,9 +111,9 @@ namespace OBLAVAN.Tempus
             if (result.FinishTime != null
                 && result.FinishTime != TimeSpan.Zero)
             {
-                // Photo-finish times are stored under Hand, not Manual, so OfficialTime adds no
+                // Photo-finish times are stored under FinishLynx, not Manual, so OfficialTime adds no
                 // offset to them.
-                Times.Add(new TimedResult(TimingMethod.Hand, result.FinishTime.Value));
+                Times.Add(new TimedResult(TimingMethod.FinishLynx, result.FinishTime.Value));
             }
 
             if ((result.Status != null))

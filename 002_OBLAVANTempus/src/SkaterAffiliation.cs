@@ -13,7 +13,7 @@ namespace OBLAVAN.Tempus
 
         public string ID { get; set; }
 
-        public SkaterAffiliation(Skater skater, Organization organization, string id)
+        public SkaterAffiliation(Skater skater, Organization organization, string? id = null)
         {
             if (skater == null) throw new ArgumentNullException(nameof(skater));
             if (organization == null) throw new ArgumentNullException(nameof(organization));

@@ -189,7 +189,7 @@ namespace OBLAVAN.Tempus
 
         public File DownloadFile => Env.PackageDirectory.GetFile(DownloadFileName);
 
-        public Directory InstallationDirectory => Env.InstalledVersionDirectory;
+        public Directory InstallationDirectory => Env.PackageDirectory.GetDirectory(InstallationDirectoryName);
 
         public File Executable => InstallationDirectory.GetDirectory("app").GetFile("electron.exe");
 
@@ -200,7 +200,7 @@ namespace OBLAVAN.Tempus
             if (tempfile.Exists())
                 tempfile.Delete();
 
-            WebClient.DownloadFile(new Uri(Env.WebDeployAddress, ArchiveFileName), DownloadFile.PathedName);
+            WebClient.DownloadFile(new Uri(Env.WebDeployAddress, ArchiveFileName), ArchiveFile.PathedName);
         }
 
         public void DownloadAsync()

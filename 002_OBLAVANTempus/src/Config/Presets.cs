@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using OBLAVAN.Tempus.Datastructures;
 using OBLAVAN.Tempus.Formats.Progression.Tables;
-using OBLAVAN.Tempus.Formats.Skating;
 using OBLAVAN.Tempus.IO;
 
 namespace OBLAVAN.Tempus.Config;

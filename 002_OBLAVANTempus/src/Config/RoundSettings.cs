@@ -30,8 +30,8 @@ public class RoundSettings : ISerializable
             SeedingStyle = source.ParseProperty<SeedingStyle>("Seeding Style", false).OrDefault(SeedingStyle.Serpentine).Value,
             Seeding = source.ParseProperty<MetricSelector[]>("Seed", false)?.Value?.ToList(),
             LanePosition = source.ParseProperty<MetricSelector[]>("Lane Positions", false).Value?.ToList(),
-            DirectQualifiers = ((source["Qualification"] as JObject)?.ParseProperty<MetricSelector[]>("Direct", optional: true).Value)?.ToList(),
-            ExtraQualifiers = ((source["Qualification"] as JObject)?.ParseProperty<MetricSelector[]>("Extra", optional: true).Value)?.ToList()
+            DirectQualifiers = ((source["Qualification"] as JObject)?.ParseProperty<MetricSelector[]>("Direct", required: false).Value)?.ToList(),
+            ExtraQualifiers = ((source["Qualification"] as JObject)?.ParseProperty<MetricSelector[]>("Extra", required: false).Value)?.ToList()
         };
     }
 

@@ -92,6 +92,11 @@ namespace OBLAVAN.Tempus.Config
             DefaultFile = OsDirectory.Parse(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)).GetDirectory("Tempus\\Config").GetFile("UserSettings.json");
         }
 
+        public void Save()
+        {
+            Save(DefaultFile);
+        }
+
         public void Save (File file)
         {
             // Creates the folder first so the write does not fail on first run.

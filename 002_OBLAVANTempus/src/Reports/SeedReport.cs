@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
-using OBLAVAN.Tempus.Data.Analysis;
-using OBLAVAN.Tempus.Extensions;
 using OBLAVAN.Tempus.Formats.Progression;
 using OBLAVAN.Tempus.Metrics;
-using OBLAVAN.Tempus.Models;
-using OBLAVAN.Tempus.Models.Extensions;
 
 namespace OBLAVAN.Tempus.Reports;
 

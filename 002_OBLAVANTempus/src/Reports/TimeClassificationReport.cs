@@ -1,8 +1,8 @@
 using System.IO;
 using System.Linq;
 
-using Pillars.Extensions;
-using FileSystem = Pillars.FileSystem;
+using Spin.Pillars.Extensions;
+using FileSystem = Spin.Pillars.FileSystem;
 
 namespace OBLAVAN.Tempus.Reports;
 

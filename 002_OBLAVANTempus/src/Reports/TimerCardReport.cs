@@ -1,6 +1,6 @@
 using System.IO;
 
-using FileSystem = Pillars.FileSystem;
+using FileSystem = Spin.Pillars.FileSystem;
 
 using OBLAVAN.Tempus.Formats.Progression;
 

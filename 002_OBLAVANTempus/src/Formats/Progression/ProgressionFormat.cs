@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using OBLAVAN.Tempus;
 using OBLAVAN.Tempus.Config;
-using OBLAVAN.Tempus.Constants;
 using OBLAVAN.Tempus.Formats.Progression.Tables;
 using OBLAVAN.Tempus.IO;
 using OBLAVAN.Tempus.Reports;

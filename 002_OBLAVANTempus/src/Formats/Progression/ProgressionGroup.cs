@@ -1,7 +1,7 @@
 using OBLAVAN.Tempus.IO;
 using OBLAVAN.Tempus.Metrics;
 using OBLAVAN.Tempus.Formats.Progression;
-using static OBLAVAN.Tempus.Formats.Progression.MeetExtensions;
+using static OBLAVAN.Tempus.MeetExtensions;
 using Spin.FlexTest;
 using OBLAVAN.Tempus.Formats.Progression.Tables;
 

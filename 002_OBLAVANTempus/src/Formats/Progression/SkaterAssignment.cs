@@ -1,4 +1,3 @@
-using OBLAVAN.Tempus.Formats.Scoring.Json;
 using OBLAVAN.Tempus.IO;
 
 namespace OBLAVAN.Tempus.Formats.Progression;

@@ -30,7 +30,7 @@ namespace OBLAVAN.Tempus.IO.Excel
         /// Returns the header position after columnOffset paired with the matched column; headers
         /// that match nothing are skipped, so indexes can have gaps.
         /// </summary>
-        protected virtual IEnumerable<(int, TColumn)> IdentifyColumns(int columnOffset = 0, int rowOffset = 0)
+        protected virtual IEnumerable<(int Index, TColumn Column)> IdentifyColumns(int columnOffset = 0, int rowOffset = 0)
         {
             // keep two lookups for reducing the number of iterations we need to make
             // case insensitive lookups, often have to "guess" how something is documented.

@@ -1,8 +1,5 @@
 using System;
 using OBLAVAN.Tempus.IO.Excel.Finals;
-using OBLAVAN.Tempus.IO.Excel.Utils;
-using OBLAVAN.Tempus.IO.Excel.Utils.Extensions;
-using OBLAVAN.Tempus.IO.Excel.Utils.v2;
 
 namespace OBLAVAN.Tempus.IO.Excel
 {

@@ -8,7 +8,6 @@ using System.Linq;
 using OBLAVAN.Tempus.Formats;
 using OBLAVAN.Tempus.Formats.Progression;
 using OBLAVAN.Tempus.Metrics;
-using OBLAVAN.Tempus.StateSystem.Model;
 
 using Round = OBLAVAN.Tempus.Formats.Progression.Round;
 

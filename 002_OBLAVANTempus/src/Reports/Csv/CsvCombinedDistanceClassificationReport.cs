@@ -1,5 +1,5 @@
 using System.Text;
-using Pillars.Extensions;
+using Spin.Pillars.Extensions;
 
 namespace OBLAVAN.Tempus.Reports.Csv;
 

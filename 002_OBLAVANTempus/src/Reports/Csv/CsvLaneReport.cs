@@ -1,6 +1,6 @@
 using System.Text;
 
-using Pillars.Extensions;
+using Spin.Pillars.Extensions;
 
 namespace OBLAVAN.Tempus.Reports.Csv;
 

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Spin.Pillars;
 using Spin.Pillars.Extensions;
-using OBLAVAN.Tempus.Core;
 using OBLAVAN.Tempus.IO;
 
 namespace OBLAVAN.Tempus.Formats.Progression.Tables;

@@ -118,7 +118,7 @@ public class EventDataSheet : ExcelDataSheet<EventColumn, Skater>
 
     private ProgressionFormat _progressionFormat;
 
-    protected override List<(string alias, EventColumn column)> ColumnAliases => EventColumnAliases;
+    protected override List<(string, EventColumn)> ColumnAliases => EventColumnAliases;
 
     public List<Row> Rows { get; } = new();
 

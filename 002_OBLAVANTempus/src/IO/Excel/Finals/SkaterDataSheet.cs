@@ -332,7 +332,7 @@ namespace OBLAVAN.Tempus.IO.Excel.Finals
             // The table is read only as wide as the right-most mapped column, and every cell is
             // trimmed, so "row[x.Item1]" stays inside the row.
             foreach (var row in Workbook.ReadTable(Sheet, 
-                columnsArray.Max(x => x.Item1) + 1)
+                columnsArray.Max(x => x.Item1) + 1, 0, 2)
                     .Select(x => x.Select(y => y?.Trim()).ToList())
             )
             {

@@ -1,0 +1,109 @@
+using OBLAVAN.Tempus.Config;
+using OBLAVAN.Tempus.IO;
+using Spin.Pillars.FileSystem;
+using Spin.Pillars.FileSystem.OS;
+
+namespace OBLAVAN.Tempus.Tests;
+
+public class SettingsTests : IDisposable
+{
+   private readonly OsDirectory _folder = OsDirectory.Parse(Path.Combine(Path.GetTempPath(), "tempus-settings-" + Guid.NewGuid()));
+
+   public void Dispose()
+   {
+      if (_folder.Exists())
+         _folder.Delete(true);
+   }
+
+   [Fact]
+   public void MachineSettings_CreateWritesDefaultsAndSaveThenLoadKeepsChanges()
+   {
+      var file = _folder.GetDirectory("Config").GetFile("MachineSettings.json");
+      var settings = MachineSettings.Create(file);
+      Assert.True(file.Exists());
+
+      settings.WebDeployAddress = "http://127.0.0.1:1/";
+      settings.InstalledVersion = "1.1";
+      settings.Save(file);
+      var loaded = MachineSettings.Load(file);
+
+      Assert.Equal(@"%Tempus%\Defaults", loaded.DefaultsDirectory);
+      Assert.Equal(@"%ProgramData%\Tempus\Versions", loaded.DownloadDirectory);
+      Assert.Equal("http://127.0.0.1:1/", loaded.WebDeployAddress);
+      Assert.Equal("1.1", loaded.InstalledVersion);
+      Assert.Null(loaded.DesiredVersion);
+   }
+
+   [Fact]
+   public void UserSettings_CreateThenLoad()
+   {
+      var file = _folder.GetFile("UserSettings.json");
+      UserSettings.Create(file);
+      var loaded = UserSettings.Load(file);
+
+      Assert.True(loaded.AutoDownloadUpdates);
+      Assert.True(loaded.AutoInstallUpdates);
+      Assert.Equal(@"%UserProfile%\Documents\Tempus\Competitions", loaded.CompetitionsDirectory);
+   }
+
+   [Fact]
+   public void AutomationPreferences_SavedThenLoaded()
+   {
+      var file = _folder.GetFile("Automation.json");
+      _folder.Create();
+      var preferences = AutomationPreferences.Full.Clone;
+      preferences.AutoPrintResults = 2;
+      preferences.AutoSaveReportDirectory = "Reports";
+      JsonSerializer.Serialize(preferences, file);
+
+      var loaded = AutomationPreferences.Load(file);
+
+      Assert.True(loaded.AutoSeedRounds);
+      Assert.True(loaded.AutoSeedDistances);
+      Assert.Equal(2, loaded.AutoPrintResults);
+      Assert.Null(loaded.AutoPrintStartLists);
+      Assert.Equal("Reports", loaded.AutoSaveReportDirectory);
+   }
+
+   [Fact]
+   public void MissingFiles_GiveEmptySettingsAndTheDefaultPreferences()
+   {
+      var missing = _folder.GetFile("missing.json");
+
+      var machine = MachineSettings.Load(missing);
+      var user = UserSettings.Load(missing);
+
+      Assert.Null(machine.DefaultsDirectory);
+      Assert.Null(machine.WebDeployAddress);
+      Assert.False(user.AutoInstallUpdates);
+      Assert.Same(AutomationPreferences.Default, AutomationPreferences.Load(missing));
+      Assert.False(missing.Exists());
+   }
+}
+
+[Collection("Env")]
+public class SettingsResetTests
+{
+   [Fact]
+   public void MachineSettings_ResetRemovesTheFileAndLoadRecreatesDefaults()
+   {
+      var file = MachineSettings.DefaultFile;
+      var before = file.Exists() ? file.ReadAllText() : null;
+      try
+      {
+         MachineSettings.Create(file).Save();
+         MachineSettings.Reset();
+         Assert.False(file.Exists());
+
+         var loaded = MachineSettings.Load();
+
+         Assert.True(file.Exists());
+         Assert.Equal("https://releases.example", loaded.WebDeployAddress);
+      }
+      finally
+      {
+         if (before != null)
+            file.Write(before);
+      }
+   }
+}
