@@ -7,7 +7,8 @@ public class ParsingTests
 {
    [Theory]
    [InlineData("1:02.345", 0, 1, 2, 345)]
-   [InlineData("10234.5", 0, 1, 2, 500)]
+   [InlineData("102.5", 0, 1, 2, 500)]
+   [InlineData("10234.5", 1, 42, 34, 500)]
    [InlineData("102345", 0, 1, 2, 345)]
    [InlineData("45.67", 0, 0, 45, 670)]
    [InlineData("-", 0, 0, 0, 0)]

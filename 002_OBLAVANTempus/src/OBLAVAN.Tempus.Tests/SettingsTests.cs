@@ -7,7 +7,7 @@ namespace OBLAVAN.Tempus.Tests;
 
 public class SettingsTests : IDisposable
 {
-   private readonly OsDirectory _folder = OsDirectory.Parse(Path.Combine(Path.GetTempPath(), "tempus-settings-" + Guid.NewGuid()));
+   private readonly OsDirectory _folder = OsDirectory.Parse(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tempus-settings-" + Guid.NewGuid()));
 
    public void Dispose()
    {

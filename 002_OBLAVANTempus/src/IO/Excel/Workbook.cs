@@ -104,7 +104,7 @@ namespace OBLAVAN.Tempus.IO.Excel {
         private IEnumerable<string> EnumerateCells(Row row, int offset, int count) {
             // ToDictionary throws if two cells in a row share a reference.
             var lookup = row.Elements<Cell>().ToDictionary(x => x.CellReference, x => ReadCellValue(x));
-            var reference = new CellReference(0, (int)row.RowIndex);
+            var reference = new CellReference(0, (int)row.RowIndex.Value);
 
             var output = Enumerable.Range(offset, count)
                 .Select(x => lookup.TryGetValue(reference.AddColumn(x).Reference, out var value)
