@@ -1,14 +1,13 @@
 using System.IO.Compression;
 using System.Xml.Serialization;
-using Spin.Pillars.FileSystem.Extensions;
 using OBLAVAN.Tempus.Formats.Progression;
 using OBLAVAN.Tempus.Metrics;
 using OBLAVAN.Tempus.Reports.Csv;
-using OBLAVAN.Tempus.Reports.OpenXML;
+using OBLAVAN.Tempus.Reports.FixedWidth;
 
 namespace OBLAVAN.Tempus.Reports;
 
-public class SeedAnalysisReport : Report, ICsvReport
+public class SeedAnalysisReport : Report, ICsvReport, IFixedWidthReport
 {
 	public new static SeedAnalysisReport Load(File file) =>
 		Report.Load<SeedAnalysisReport>(file);
@@ -78,7 +77,7 @@ public class SeedAnalysisReport : Report, ICsvReport
 					OriginalHeat: null,
 					Heat: null,
 					Group: null,
-					PreviousGroup: exclusion.Sanction != null ? exclusion.Sanction.Race.Group.ShorthandName : null,
+					PreviousGroup: exclusion.Sanction != null ? ((ProgressionRace)exclusion.Sanction.Race).Group.ShorthandName : null,
 					PreviousStatus: exclusion.ToString(),
 					Rank: i++
 				);
@@ -113,6 +112,15 @@ public class SeedAnalysisReport : Report, ICsvReport
 
 	public CsvReportViewModel GenerateCsvViewModel() =>
 		new CsvSeedReport(this);
+
+	FixedWidthReportViewModel IFixedWidthReport.GenerateCsvViewModel() =>
+		new FixedWidthSeedReport(this);
+
+	string IFixedWidthReport.Render(bool includeHeaders) =>
+		new FixedWidthSeedReport(this) { IncludeHeader = includeHeaders }.Generate();
+
+	void IFixedWidthReport.Render(File file) =>
+		file.Write(new FixedWidthSeedReport(this).Generate());
 
 	public record Seeding(int? Number, string? Name, string?[]? Factors, int? OriginalHeat, int? Heat, char? Group, string? PreviousGroup, string? PreviousStatus, int Rank);
 }

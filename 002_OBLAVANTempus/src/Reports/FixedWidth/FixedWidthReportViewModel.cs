@@ -4,10 +4,9 @@ public abstract class FixedWidthReportViewModel : ReportViewModel
 {
     public abstract string Generate();
     /// <summary>
-    /// Has no setter, so it stays false and headers are only written if a derived class changes
-    /// that.
+    /// False unless set, so headers are only written when asked for.
     /// </summary>
-    public bool IncludeHeader { get; }
+    public bool IncludeHeader { get; set; }
 
     protected FixedWidthReportViewModel(Report report) : base(report)
     {

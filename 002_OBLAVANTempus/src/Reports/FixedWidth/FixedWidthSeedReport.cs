@@ -1,6 +1,6 @@
 using System.Text;
 
-using Pillars.Extensions;
+using Spin.Pillars.Extensions;
 
 using OBLAVAN.FinishLynx;
 
