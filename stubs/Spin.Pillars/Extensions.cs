@@ -94,6 +94,12 @@ namespace Spin.Pillars.Extensions
       }
    }
 
+   public static class NullableExtensions
+   {
+      /// <summary>Compares nullable values; null comes before any value.</summary>
+      public static int CompareTo<T>(this T? value, T? other) where T : struct => Nullable.Compare(value, other);
+   }
+
    public static class EnumEx
    {
       public static T Parse<T>(string value) where T : struct => (T)Enum.Parse(typeof(T), value, true);
