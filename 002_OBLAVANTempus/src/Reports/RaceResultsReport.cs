@@ -41,7 +41,7 @@ public class RaceResultsReport : Report, ICsvReport
             .Where(x => x.IsRaced)
             .OrderBy(x => x.Number)
             .OfType<ProgressionRound>()
-            .SelectMany(x => x.Groups)
+            .SelectMany(x => x.Type == Round.Final ? x.Groups.Take(1) : x.Groups)
             .Select(CreateGroup);
 
         return new RaceResultsReport(competition.Name, "All Races", groups, 0, "All Race Results");

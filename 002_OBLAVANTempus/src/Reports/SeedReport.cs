@@ -53,7 +53,7 @@ public class SeedReport : Report
 			// order, so a round seeded on time and rank shows the time.
 			var seedString = seedType switch
 			{
-				SeedType.Time => round.PlacementSeeds[skater].Factors.First().Text,
+				SeedType.Time => round.PlacementSeeds[skater].Factors[round.Settings.Seeding.FindIndex(x => x.Metric == MetricType.SeedTime)].Text,
 				SeedType.OverallRank => round.Distance.Division.OverallRankingBySkater[skater].Rank?.ToString(),
 				SeedType.PreviousDistanceRank => PreviousDistance(round.Distance).RankingBySkater[skater].Rank?.ToString(),
 				SeedType.DistanceRank => round.Distance.RankingBySkater[skater].Rank?.ToString(),

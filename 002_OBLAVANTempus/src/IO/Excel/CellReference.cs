@@ -52,16 +52,11 @@ namespace OBLAVAN.Tempus.IO.Excel
         /// </summary>
         public static string ColumnNumberToLetters(int column)
         {
-            // Handled separately because the Log based digit count below is zero for column 0,
-            // which would produce an empty string.
-            if (column == 0)
-                return "A";
-
-            // logic borrowed from see: https://stackoverflow.com/questions/181596/how-to-convert-a-column-number-e-g-127-into-an-excel-column-e-g-aa
-            return new string(System.Linq.Enumerable.Range(0, (int)System.Math.Ceiling(System.Math.Log(column + 1, 26)))
-                .Select(x => (char)(ushort)(65 - x + column / System.Math.Pow(26, x) % 26))
-                .Reverse()
-                .ToArray());
+            // Bijective base 26, last letter first: 0 is A, 26 is AA, 701 is ZZ, 702 is AAA.
+            var letters = "";
+            for (column++; column > 0; column = (column - 1) / 26)
+                letters = (char)('A' + (column - 1) % 26) + letters;
+            return letters;
         }
 
         public int Column { get; }

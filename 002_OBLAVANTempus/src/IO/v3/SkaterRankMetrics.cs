@@ -26,13 +26,14 @@ public class SkaterRankMetrics : ISerializable, IComparable<SkaterRankMetrics>
     };
 
     /// <summary>
-    /// JSON numbers come back as long, and times as strings, so each metric casts back to the type
-    /// Compute produced; a null stays null and later falls back to MetricDefaults.
+    /// JSON whole numbers come back as long, points as double or long, and times as strings, so each
+    /// metric converts back to the type Compute produced; a null stays null and later falls back to
+    /// MetricDefaults.
     /// </summary>
     private static Dictionary<RankingMetric, Func<object?, IComparable>> MetricDeserializers = new()
     {
         { RankingMetric.Place, x => x is not null ? (IComparable)(int)(long)x : default },
-        { RankingMetric.Points, x => x is not null ? (IComparable)(decimal)x : default },
+        { RankingMetric.Points, x => x is not null ? (IComparable)Convert.ToDecimal(x) : default },
         { RankingMetric.Block, x => x is not null ? (IComparable)(int)(long)x : default },
         { RankingMetric.Time, x => x is not null ? (IComparable)TimeSpan.Parse((string)x) : default },
         { RankingMetric.Sanction, x => x is not null ? (IComparable)(int)(long)x : default },

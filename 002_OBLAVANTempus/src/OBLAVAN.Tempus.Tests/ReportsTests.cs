@@ -1,0 +1,178 @@
+using OBLAVAN.Tempus.Formats.Progression;
+using OBLAVAN.Tempus.Reports;
+using OBLAVAN.Tempus.Reports.Csv;
+using OBLAVAN.Tempus.Reports.FixedWidth;
+
+namespace OBLAVAN.Tempus.Tests;
+
+/// <summary>
+/// The sample workbook imported and raced race by race in number order: times grow with the
+/// skater number and the distance, and skater 105 is disqualified in the 500 final.
+/// </summary>
+public static class RacedSample
+{
+   public static Competition Race()
+   {
+      Env.SetTest();
+      Spin.FlexTest.Tests.IsRunning = true;
+      var sample = Env.DefaultsDirectory.ParentDirectory.GetDirectory("Sample").GetFile("Sample.xlsx");
+      var competition = Competition.ImportFromExcel(sample, Env.DefaultsDirectory);
+      var format = competition.Formats.OfType<ProgressionFormat>().Single();
+      format.SeedFirstRounds();
+      foreach (var race in format.Races.OrderBy(x => x.Number).ToList())
+      {
+         if (!race.Round.IsSeeded)
+            race.Round.Seed();
+         foreach (var skater in race.Skaters)
+         {
+            var result = new RaceResult(skater, race);
+            result.Times.Add(new TimedResult(TimingMethod.Manual, TimeSpan.FromMilliseconds(race.Round.Distance.Meters * 83 + skater.Number!.Value % 100 * 300)));
+            if (skater.Number == 105 && race.Round.Type == Round.Final && race.Round.Distance.Meters == 500)
+               result.Sanctions.Add(new Sanction(race.Round.Rules.Value.Sanctions["DQ"]));
+            race.Results.Add(result);
+         }
+         race.ProcessResults();
+      }
+      return competition;
+   }
+}
+
+[Collection("Env")]
+public class ReportsTests
+{
+   private static readonly Lazy<Competition> _raced = new(RacedSample.Race);
+   private static ProgressionDivision Men => _raced.Value.Formats.OfType<ProgressionFormat>().Single().Divisions.Single(x => x.Division.Name == "Senior Men");
+   private static ProgressionDistance Men500 => Men.Distances.Single(x => x.Meters == 500);
+
+   /// <summary>Saves the report as JSON, loads it back through Load and checks nothing was lost.</summary>
+   private static T Reload<T>(T report) where T : Report
+   {
+      var json = Newtonsoft.Json.JsonConvert.SerializeObject(report);
+      var file = Spin.Pillars.FileSystem.OS.OsFile.Parse(System.IO.Path.GetTempFileName());
+      file.Write(json);
+      var loaded = Report.Load<T>(file);
+      file.Delete();
+      Assert.Equal(json, Newtonsoft.Json.JsonConvert.SerializeObject(loaded));
+      return loaded;
+   }
+
+   [Fact]
+   public void SeedReports_ShowSeedTimesHeatsAndLanes()
+   {
+      var semi = Men500.Rounds.First();
+      var seed = Reload(SeedReport.Generate(semi));
+      Assert.Equal(SeedReport.SeedType.Time, seed.SeededBy);
+      Assert.Equal("0:41.870", seed.Seeds.Single(x => x.Number == 101).Seed);
+      Assert.Equal(new int?[] { 1, 2, 3, 4, 5 }, seed.Seeds.Take(5).Select(x => x.Lane));
+
+      var analysis = Reload(SeedAnalysisReport.Generate(semi));
+      Assert.Equal(new[] { "Last Pl/Dst", "Seed Same" }, analysis.Selectors.Select(x => x.ToString()));
+      Assert.Equal(Enumerable.Range(101, 10), analysis.Seeds.Select(x => x.Number!.Value));
+      // serpentine: seeds 1 and 4 share a heat, 2 and 3 the other
+      Assert.Equal(analysis.Seeds[0].Heat, analysis.Seeds[3].Heat);
+      Assert.Equal(analysis.Seeds[1].Heat, analysis.Seeds[2].Heat);
+      Assert.NotEqual(analysis.Seeds[0].Heat, analysis.Seeds[1].Heat);
+   }
+
+   [Fact]
+   public void RaceResults_CompetitionRoundAndGroup()
+   {
+      var all = Reload(RaceResultsReport.Generate(_raced.Value));
+      var numbers = all.Groups.SelectMany(x => x.Heats).Select(x => x.RaceNumber).ToList();
+      Assert.Equal(_raced.Value.Races.Where(x => x.IsRaced).Select(x => x.Number).Order(), numbers.Order());
+
+      var semis = RaceResultsReport.Generate(Men500.Rounds.First());
+      Assert.Equal(new[] { "Heat 1 of 2", "Heat 2 of 2" }, semis.Groups.Single().Heats.Select(x => x.Name));
+      Assert.Equal(6, semis.Groups.Single().Heats.SelectMany(x => x.Results).Count(x => x.Status == "Q"));
+
+      var final = RaceResultsReport.Generate(Men500.Rounds.Last().Groups.First());
+      var dq = final.Groups.Single().Heats.Single(x => x.Name == "A Final").Results.Last();
+      Assert.Equal((null, 105, "DQ"), (dq.FinishPlace, dq.SkaterNumber, dq.Status));
+   }
+
+   [Fact]
+   public void ResultsExport_OneRowPerResult()
+   {
+      var export = Reload(RaceResultsExport.Generate(_raced.Value));
+      Assert.Equal(_raced.Value.Races.Sum(x => x.Results.Count), export.Races.Count);
+      Assert.Equal(50, export.Races.Count);
+      Assert.Contains(export.Races, x => x.SkaterNumber == 107 && x.Tags == "Rookie,Local");
+   }
+
+   [Fact]
+   public void DistanceClassifications_RankPlacesPointsAndSanctions()
+   {
+      var classification = Reload(DistanceClassificationReport.Generate(Men500));
+      Assert.Equal(Enumerable.Range(1, 10), classification.Rows.Select(x => x.Rank!.Value));
+      var dq = classification.Rows.Single(x => x.SkaterNumber == 105);
+      Assert.Equal((6, "DQ", 3m), (dq.Rank!.Value, dq.RoundResults[1], dq.Points!.Value));
+      Assert.Equal(new[] { "B1", "B2" }, classification.Rows.Where(x => x.Rank is 7 or 8).Select(x => x.RoundResults[1]));
+
+      var analysis = Reload(DistanceClassificationAnalysisReport.Generate(Men500));
+      Assert.Equal(new[] { 10m, 8m, 6m, 5m, 4m, 3m, 2m, 1m, 0m, 0m }, analysis.Rows.Select(x => x.Points!.Value));
+
+      var combined = Reload(CombinedDistanceClassificationReport.Generate(Men500));
+      Assert.Equal("10, 1, 1, 0:42.000", string.Join(", ", combined.Rows[0].Factors));
+   }
+
+   [Fact]
+   public void OverallReports_SumBothDistances()
+   {
+      var overall = Reload(OverallClassificationAnalysisReport.Generate(Men, Men.Rules.Value.OverallClassification));
+      Assert.Equal("20, 2, 1, 1, 0:42.000", string.Join(", ", overall.Rows[0].Factors));
+      // 105 and 106 tie on points and summed ranks; the look-back of combined ranks decides
+      Assert.Equal(new[] { 106, 105 }, overall.Rows.Where(x => x.Rank is 5 or 6).Select(x => x.SkaterNumber));
+
+      var points = Reload(OverallPointsReport.Generate(_raced.Value));
+      var women = points.Divisions.Single(x => x.Name == "Junior Women");
+      Assert.Equal(new[] { 500, 1000 }, women.Distances);
+      Assert.Equal(new[] { 5m, 5m }, women.Skaters.Single(x => x.Rank == 1).Points);
+
+      var times = Reload(TimeClassificationReport.Generate(_raced.Value));
+      var men1000 = times.Divisions.Single(x => x.Name == "Senior Men").Distances.Single(x => x.Meters == 1000);
+      Assert.Equal((1, 101, TimeSpan.FromMilliseconds(83500)), (men1000.Skaters[0].Rank, men1000.Skaters[0].Number, men1000.Skaters[0].Time));
+
+      var card = Reload(TimerCardReport.Generate(Men500.Rounds.Last().Races.Single(x => x.Group.Letter == 'A')));
+      Assert.Equal(new[] { "1st", "2nd", "3rd", "4th", "5th", "6th" }, card.Skaters.Select(x => x.Nth));
+   }
+
+   [Fact]
+   public void CsvAndFixedWidth_RenderTheRows()
+   {
+      var lines = ((ICsvReport)RaceResultsReport.Generate(Men500.Rounds.Last().Groups.First())).Render().Split(Environment.NewLine);
+      Assert.Contains(",105,Evan Fisk,0:43.200,Riverside Blades,DQ", lines);
+      var analysis = ((ICsvReport)DistanceClassificationAnalysisReport.Generate(Men500)).Render().Split(Environment.NewLine);
+      Assert.Equal("Rank,No,Name,Affil,Skater Status,Points,Last Rnd/Dst,Last Grp/Dst,Back Pl/Dst,Time/Dst,", analysis.Single(x => x.StartsWith("Rank,")));
+      Assert.StartsWith("7,107,\"G. Holm\",\"Northside Speed Club\",\"Rookie, Local\",2,", analysis.Single(x => x.StartsWith("7,")));
+      var export = RaceResultsExport.Generate(_raced.Value);
+      Assert.Equal(1 + 50 + 30, ((ICsvReport)export).Render().Trim().Split(Environment.NewLine).Length);
+      Assert.Equal(30, export.Distances.Count);
+
+      IFixedWidthReport seeds = SeedAnalysisReport.Generate(Men500.Rounds.First());
+      Assert.StartsWith("Seed Report", seeds.Render(true));
+      var rows = seeds.Render().Split(Environment.NewLine);
+      Assert.Equal("#    Grp  Heat  Last Pl/Dst   Seed Same", rows[0]);
+      Assert.Matches(@"^101\s+A\s+\d\s+\d\s+-\s+0:41\.870$", rows[1]);
+   }
+
+   [Fact]
+   public void LaneAndStartList_LoadedThenRendered()
+   {
+      var file = Spin.Pillars.FileSystem.OS.OsFile.Parse(System.IO.Path.GetTempFileName());
+      file.Write(@"{ 'RoundName': 'Semi-Finals', 'FileName': 'Lanes', 'SeedSources': [ { 'Abbreviation': 'Seed', 'Description': 'Seed Time' } ],
+         'Seeds': [ { 'Number': 102, 'Name': 'Bruno Carver', 'Position': 2, 'Seeds': [ '0:42.150' ], 'Group': 'A', 'Heat': 1 },
+                    { 'Number': 101, 'Name': 'Adam Berg', 'Position': 1, 'Seeds': [ '0:41.870' ], 'Group': 'A', 'Heat': 1, 'Comment': 'moved' } ] }".Replace('\'', '"'));
+      var lanes = LaneReport.Load(file);
+      Assert.Equal((ReportType.LaneAnalysis, "Lanes"), (lanes.Type, lanes.FileName));
+      Assert.Equal("101, Adam Berg, 1, 0:41.870, A, 1, moved", new CsvLaneReport(lanes).Generate().Split(Environment.NewLine)[4]);
+      Assert.Equal("101  1        0:41.870A    1  moved", new FixedWidthLaneReport(lanes).Generate().Split(Environment.NewLine).Single(x => x.StartsWith("101")));
+
+      file.Write(@"{ 'CompetitionName': 'Sample', 'RoundName': 'Semi-Finals', 'Groups': [ { 'Name': 'Group A', 'DirectQualifiers': 2, 'ExtraQualifiers': 2,
+         'Races': [ { 'Name': 'Heat 1', 'Assignments': [ { 'Position': 1, 'SkaterNumber': 101, 'SkaterName': 'Adam Berg', 'SkaterAffiliation': 'NSC' } ] } ] } ] }".Replace('\'', '"'));
+      var start = StartListReport.Load(file);
+      file.Delete();
+      Assert.Equal(ReportType.StartList, start.Type);
+      Assert.Equal(new[] { "Sample", "Semi-Finals", "Start List", "", "Group A+(2)", "Heat 1", "1,101,Adam Berg,NSC", "" },
+         new CsvStartListReport(start).Generate().Split(Environment.NewLine)[..8]);
+   }
+}

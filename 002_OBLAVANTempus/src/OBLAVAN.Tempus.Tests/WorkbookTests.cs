@@ -1,0 +1,63 @@
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using OBLAVAN.Tempus.IO.Excel;
+using Workbook = OBLAVAN.Tempus.IO.Excel.Workbook;
+using Spin.Pillars.FileSystem.OS;
+
+namespace OBLAVAN.Tempus.Tests;
+
+[Collection("Env")]
+public class WorkbookTests
+{
+   [Theory]
+   [InlineData(0, "A")]
+   [InlineData(25, "Z")]
+   [InlineData(26, "AA")]
+   [InlineData(701, "ZZ")]
+   [InlineData(702, "AAA")]
+   [InlineData(16383, "XFD")]
+   public void ColumnLetters_RoundTrip(int column, string letters)
+   {
+      Assert.Equal(letters, CellReference.ColumnNumberToLetters(column));
+      Assert.Equal(column, CellReference.Parse(letters + "7").Column);
+   }
+
+   [Fact]
+   public void References_Parse()
+   {
+      var cell = Assert.IsType<CellReference>(Reference.Parse("'Skater List'!$AB$12"));
+      Assert.Equal(("Skater List", 27, 12, "AB12"), (cell.Sheet, cell.Column, cell.Row, cell.RelativeToSheet));
+      Assert.Equal("AC14", cell.AddRow(2).AddColumn().Reference);
+
+      var rows = Assert.IsType<RowReference>(Reference.Parse("'Vault Entry'!$8:$10"));
+      Assert.Equal(("Vault Entry", 8, 3), (rows.Sheet, rows.Start, rows.Count));
+      Assert.Throws<FormatException>(() => Reference.Parse("Total"));
+   }
+
+   [Fact]
+   public void Workbook_FindsCellsNamedRangesAndValues()
+   {
+      Env.SetTest();
+      var sample = Env.DefaultsDirectory.ParentDirectory.GetDirectory("Sample").GetFile("Sample.xlsx");
+      var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tempus-wb-" + Guid.NewGuid() + ".xlsx");
+      System.IO.File.Copy(sample.PathedName, path);
+      using (var document = SpreadsheetDocument.Open(path, true))
+         document.WorkbookPart.Workbook.DefinedNames = new DefinedNames(
+            new DefinedName("Skaters!$A$3") { Name = "FirstNumber" },
+            new DefinedName("'Skaters'!$3:$4") { Name = "FirstSkaters" });
+
+      var workbook = Workbook.Open(OsFile.Parse(path));
+      var names = workbook.GetNamedRanges().ToDictionary(x => x.Item1, x => Reference.Parse(x.Item2));
+      var first = Assert.IsType<CellReference>(names["FirstNumber"]);
+      Assert.Equal("101", workbook.FindCell(first).CellValue.Text);
+      Assert.Equal(2, Assert.IsType<RowReference>(names["FirstSkaters"]).Count);
+      Assert.Equal("500", workbook.FindCell("events!$D$2").CellValue.Text);
+
+      using var document2 = SpreadsheetDocument.Open(path, false);
+      var skaters = ((WorksheetPart)document2.WorkbookPart.GetPartById(document2.WorkbookPart.Workbook.Descendants<Sheet>().Single(x => x.Name == "Skaters").Id)).Worksheet.GetFirstChild<SheetData>();
+      Assert.Equal(101, CellReference.Parse("A3").GetValue(skaters, typeof(int)));
+      Assert.Equal(new DateTime(1998, 3, 14), CellReference.Parse("E3").GetValue(skaters, typeof(DateTime)));
+      Assert.True(CellReference.Parse("H6").IsNull(skaters));
+      Assert.False(CellReference.Parse("H5").IsNull(skaters));
+   }
+}
