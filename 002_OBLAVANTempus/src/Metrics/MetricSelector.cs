@@ -203,7 +203,7 @@ namespace OBLAVAN.Tempus.Metrics {
       Skater skater,
       MetricLevel level
     ) => context.GetRounds(level)
-      .Select(x => x.Results.FirstOrDefault(y => y.Skater == skater)!);
+      .Select(x => (x == context.Race?.Round ? context.Race.Results : x.Results).FirstOrDefault(y => y.Skater == skater)!);
 
     public IEnumerable<RaceResult> GetResults(
       SelectorContext context,

@@ -83,7 +83,7 @@ namespace OBLAVAN.Tempus.Formats.Progression
                 // Looks for the recorded race holding the same set of skaters, since seeding may
                 // put a group in a race with a different number. If none matches, Key is 0 and the
                 // race's own recording is used.
-                var number = assignments.FirstOrDefault(x => x.Value.Select(a => a.Skater.Number).OrderBy(a => a).SequenceEqual(race.SkaterAssignments.Select(o => o.Skater.Number).OrderBy(o => o))).Key;
+                var number = assignments.FirstOrDefault(x => x.Value.Any(a => a.Race.Round == round) && x.Value.Select(a => a.Skater.Number).OrderBy(a => a).SequenceEqual(race.SkaterAssignments.Select(o => o.Skater.Number).OrderBy(o => o))).Key;
 
                 var verify = number > 0 ? assignments[number] : assignments[race.Number];
                 // Races recorded with no assignments skip the check.
@@ -91,7 +91,7 @@ namespace OBLAVAN.Tempus.Formats.Progression
                 {
                     VerifyAssignments(race, verify);
                 }
-                race.FakeResults(summative[race.Number]);
+                race.FakeResults(summative[number > 0 ? number : race.Number]);
                 race.ProcessResults(AutomationPreferences.Full);
 
                 // Results are checked only once the whole round is raced, because processing may
@@ -102,7 +102,7 @@ namespace OBLAVAN.Tempus.Formats.Progression
                     {
                         if (summative[group.Number].Count > 0)
                         {
-                            VerifyResults(group, group.Results, summative[group.Number]);
+                            VerifyResults(group, group.Results, summative.Values.SelectMany(x => x).Where(x => x.Race.Event == round));
                         }
                     }
                 }
