@@ -37,9 +37,8 @@ public class CompetitionTests
    [Fact]
    public void Import_ABadRowGivesItsRowError()
    {
-      Env.SetTest();
       using var stream = new System.IO.MemoryStream();
-      using (var source = Env.DefaultsDirectory.ParentDirectory.GetDirectory("Sample").GetFile("Sample.xlsx").OpenRead())
+      using (var source = SampleMeet.Workbook.OpenRead())
          source.CopyTo(stream);
       using (var document = SpreadsheetDocument.Open(stream, true))
       {

@@ -9,13 +9,10 @@ namespace OBLAVAN.Tempus.Tests;
 [Collection("Env")]
 public class RankingTests
 {
-   private static ProgressionDistance Men500(Competition competition)
-      => competition.Formats.OfType<ProgressionFormat>().Single().Distances.Single(x => x.Division.Division.Name == "Senior Men" && x.Meters == 500);
-
    [Fact]
    public void Override_ResetAndRecalculate()
    {
-      var distance = Men500(RacedSample.Race());
+      var distance = SampleMeet.Raced().Distance("Senior Men", 500);
       var division = distance.Division;
       IRanked ranked = distance;
       var adam = distance.Ranking[0].Skater;
@@ -29,13 +26,13 @@ public class RankingTests
       Assert.Equal((1, 10m), (distance.RankingBySkater[bruno].Rank, distance.GetPoints(bruno)));
       Assert.Equal((2, 8m), (distance.RankingBySkater[adam].Rank, distance.GetPoints(adam)));
       Assert.Equal(adam, distance.ComputedRanking[0].Skater);
-      Assert.Equal(18m, division.OverallRankingBySkater[bruno].Points);
+      Assert.Equal(16m, division.OverallRankingBySkater[bruno].Points);
 
       ranked.IsOverridden = false;
       ranked.Reset();
       ranked.Recalculate();
       Assert.Equal((1, 10m), (distance.RankingBySkater[adam].Rank, distance.GetPoints(adam)));
-      Assert.Equal(16m, division.OverallRankingBySkater[bruno].Points);
+      Assert.Equal(14m, division.OverallRankingBySkater[bruno].Points);
    }
 
    [Fact]
@@ -63,8 +60,7 @@ public class RankingTests
    [Fact]
    public void SkaterRankMetrics_RanksARacedDistance()
    {
-      var competition = RacedSample.Race();
-      var distance = Men500(competition);
+      var distance = SampleMeet.Raced(Round.Final).Distance("Senior Men", 500);
       var factors = new[]
       {
          new RankingFactor(RankingLevel.Distance, RankingMetric.Block),
@@ -78,7 +74,7 @@ public class RankingTests
       var ranked = SkaterRankMetrics.Compute(distance.Skaters, factors, distance).ToList();
 
       // every skater reached the finals; the DQ sorts last, then best place, then fastest time
-      Assert.Equal(new[] { 101, 102, 107, 103, 104, 108, 106, 109, 110, 105 }, ranked.Select(x => x.Skater.Number!.Value));
+      Assert.Equal(new[] { 101, 102, 107, 103, 108, 105, 106, 109, 110, 104 }, ranked.Select(x => x.Skater.Number!.Value));
       Assert.Equal(2, ranked.Last().Factors[1].value);
       Assert.Equal(8m, ranked[1].Factors[4].value);
       // places 1 (semi-final) and 1 (final), three bits each

@@ -5,44 +5,12 @@ using OBLAVAN.Tempus.Reports.FixedWidth;
 
 namespace OBLAVAN.Tempus.Tests;
 
-/// <summary>
-/// The sample workbook imported and raced race by race in number order: times grow with the
-/// skater number and the distance, and skater 105 is disqualified in the 500 final.
-/// </summary>
-public static class RacedSample
-{
-   public static Competition Race()
-   {
-      Env.SetTest();
-      Spin.FlexTest.Tests.IsRunning = true;
-      var sample = Env.DefaultsDirectory.ParentDirectory.GetDirectory("Sample").GetFile("Sample.xlsx");
-      var competition = Competition.ImportFromExcel(sample, Env.DefaultsDirectory);
-      var format = competition.Formats.OfType<ProgressionFormat>().Single();
-      format.SeedFirstRounds();
-      foreach (var race in format.Races.OrderBy(x => x.Number).ToList())
-      {
-         if (!race.Round.IsSeeded)
-            race.Round.Seed();
-         foreach (var skater in race.Skaters)
-         {
-            var result = new RaceResult(skater, race);
-            result.Times.Add(new TimedResult(TimingMethod.Manual, TimeSpan.FromMilliseconds(race.Round.Distance.Meters * 83 + skater.Number!.Value % 100 * 300)));
-            if (skater.Number == 105 && race.Round.Type == Round.Final && race.Round.Distance.Meters == 500)
-               result.Sanctions.Add(new Sanction(race.Round.Rules.Value.Sanctions["DQ"]));
-            race.Results.Add(result);
-         }
-         race.ProcessResults();
-      }
-      return competition;
-   }
-}
-
 [Collection("Env")]
 public class ReportsTests
 {
-   private static readonly Lazy<Competition> _raced = new(RacedSample.Race);
-   private static ProgressionDivision Men => _raced.Value.Formats.OfType<ProgressionFormat>().Single().Divisions.Single(x => x.Division.Name == "Senior Men");
-   private static ProgressionDistance Men500 => Men.Distances.Single(x => x.Meters == 500);
+   private static readonly Lazy<Competition> _raced = new(() => SampleMeet.Raced());
+   private static ProgressionDistance Men500 => _raced.Value.Distance("Senior Men", 500);
+   private static ProgressionDivision Men => Men500.Division;
 
    /// <summary>Saves the report as JSON, loads it back through Load and checks nothing was lost.</summary>
    private static T Reload<T>(T report) where T : Report
@@ -84,10 +52,11 @@ public class ReportsTests
       var semis = RaceResultsReport.Generate(Men500.Rounds.First());
       Assert.Equal(new[] { "Heat 1 of 2", "Heat 2 of 2" }, semis.Groups.Single().Heats.Select(x => x.Name));
       Assert.Equal(6, semis.Groups.Single().Heats.SelectMany(x => x.Results).Count(x => x.Status == "Q"));
+      var dq = semis.Groups.Single().Heats.Single(x => x.Name == "Heat 2 of 2").Results.Last();
+      Assert.Equal((null, 104, "DQ"), (dq.FinishPlace, dq.SkaterNumber, dq.Status));
 
       var final = RaceResultsReport.Generate(Men500.Rounds.Last().Groups.First());
-      var dq = final.Groups.Single().Heats.Single(x => x.Name == "A Final").Results.Last();
-      Assert.Equal((null, 105, "DQ"), (dq.FinishPlace, dq.SkaterNumber, dq.Status));
+      Assert.Equal(new[] { 101, 102, 103, 105, 106, 108 }, final.Groups.Single().Heats.Single(x => x.Name == "A Final").Results.Select(x => x.SkaterNumber));
    }
 
    [Fact]
@@ -95,7 +64,7 @@ public class ReportsTests
    {
       var export = Reload(RaceResultsExport.Generate(_raced.Value));
       Assert.Equal(_raced.Value.Races.Sum(x => x.Results.Count), export.Races.Count);
-      Assert.Equal(50, export.Races.Count);
+      Assert.Equal(49, export.Races.Count);
       Assert.Contains(export.Races, x => x.SkaterNumber == 107 && x.Tags == "Rookie,Local");
    }
 
@@ -104,24 +73,24 @@ public class ReportsTests
    {
       var classification = Reload(DistanceClassificationReport.Generate(Men500));
       Assert.Equal(Enumerable.Range(1, 10), classification.Rows.Select(x => x.Rank!.Value));
-      var dq = classification.Rows.Single(x => x.SkaterNumber == 105);
-      Assert.Equal((6, "DQ", 3m), (dq.Rank!.Value, dq.RoundResults[1], dq.Points!.Value));
+      var dq = classification.Rows.Single(x => x.SkaterNumber == 104);
+      Assert.Equal((10, "DQ", 0m), (dq.Rank!.Value, dq.RoundResults[0], dq.Points!.Value));
       Assert.Equal(new[] { "B1", "B2" }, classification.Rows.Where(x => x.Rank is 7 or 8).Select(x => x.RoundResults[1]));
 
       var analysis = Reload(DistanceClassificationAnalysisReport.Generate(Men500));
       Assert.Equal(new[] { 10m, 8m, 6m, 5m, 4m, 3m, 2m, 1m, 0m, 0m }, analysis.Rows.Select(x => x.Points!.Value));
 
       var combined = Reload(CombinedDistanceClassificationReport.Generate(Men500));
-      Assert.Equal("10, 1, 1, 0:42.000", string.Join(", ", combined.Rows[0].Factors));
+      Assert.Equal("10, 1, 1, 0:42.070", string.Join(", ", combined.Rows[0].Factors));
    }
 
    [Fact]
    public void OverallReports_SumBothDistances()
    {
       var overall = Reload(OverallClassificationAnalysisReport.Generate(Men, Men.Rules.Value.OverallClassification));
-      Assert.Equal("20, 2, 1, 1, 0:42.000", string.Join(", ", overall.Rows[0].Factors));
-      // 105 and 106 tie on points and summed ranks; the look-back of combined ranks decides
-      Assert.Equal(new[] { 106, 105 }, overall.Rows.Where(x => x.Rank is 5 or 6).Select(x => x.SkaterNumber));
+      Assert.Equal("20, 2, 1, 1, 0:42.070", string.Join(", ", overall.Rows[0].Factors));
+      // 102 and 103 tie on points and summed ranks; the look-back of combined ranks decides
+      Assert.Equal(new[] { 102, 103 }, overall.Rows.Where(x => x.Rank is 2 or 3).Select(x => x.SkaterNumber));
 
       var points = Reload(OverallPointsReport.Generate(_raced.Value));
       var women = points.Divisions.Single(x => x.Name == "Junior Women");
@@ -130,7 +99,7 @@ public class ReportsTests
 
       var times = Reload(TimeClassificationReport.Generate(_raced.Value));
       var men1000 = times.Divisions.Single(x => x.Name == "Senior Men").Distances.Single(x => x.Meters == 1000);
-      Assert.Equal((1, 101, TimeSpan.FromMilliseconds(83500)), (men1000.Skaters[0].Rank, men1000.Skaters[0].Number, men1000.Skaters[0].Time));
+      Assert.Equal((1, 101, TimeSpan.FromMilliseconds(86510)), (men1000.Skaters[0].Rank, men1000.Skaters[0].Number, men1000.Skaters[0].Time));
 
       var card = Reload(TimerCardReport.Generate(Men500.Rounds.Last().Races.Single(x => x.Group.Letter == 'A')));
       Assert.Equal(new[] { "1st", "2nd", "3rd", "4th", "5th", "6th" }, card.Skaters.Select(x => x.Nth));
@@ -139,13 +108,13 @@ public class ReportsTests
    [Fact]
    public void CsvAndFixedWidth_RenderTheRows()
    {
-      var lines = ((ICsvReport)RaceResultsReport.Generate(Men500.Rounds.Last().Groups.First())).Render().Split(Environment.NewLine);
-      Assert.Contains(",105,Evan Fisk,0:43.200,Riverside Blades,DQ", lines);
+      var lines = ((ICsvReport)RaceResultsReport.Generate(Men500.Rounds.First())).Render().Split(Environment.NewLine);
+      Assert.Contains(",104,Dmitri Ekholm,0:42.930,Lakeview Skating Club,DQ", lines);
       var analysis = ((ICsvReport)DistanceClassificationAnalysisReport.Generate(Men500)).Render().Split(Environment.NewLine);
       Assert.Equal("Rank,No,Name,Affil,Skater Status,Points,Last Rnd/Dst,Last Grp/Dst,Back Pl/Dst,Time/Dst,", analysis.Single(x => x.StartsWith("Rank,")));
       Assert.StartsWith("7,107,\"G. Holm\",\"Northside Speed Club\",\"Rookie, Local\",2,", analysis.Single(x => x.StartsWith("7,")));
       var export = RaceResultsExport.Generate(_raced.Value);
-      Assert.Equal(1 + 50 + 30, ((ICsvReport)export).Render().Trim().Split(Environment.NewLine).Length);
+      Assert.Equal(1 + 49 + 30, ((ICsvReport)export).Render().Trim().Split(Environment.NewLine).Length);
       Assert.Equal(30, export.Distances.Count);
 
       IFixedWidthReport seeds = SeedAnalysisReport.Generate(Men500.Rounds.First());

@@ -3,17 +3,27 @@ using OBLAVAN.Tempus.Formats.Progression;
 namespace OBLAVAN.Tempus.Tests;
 
 /// <summary>
-/// The sample workbook under the test environment, and its races recorded as the example does:
-/// each skater finishes in their seed time for the distance, and the skater in lane 2 of the first
-/// semi-final raced is disqualified.
+/// The sample workbook under the test environment, and its races recorded much as the example does:
+/// each skater finishes in their seed time for the distance, and skater 104 is disqualified in the
+/// first race he skates of the given round (a semi-final unless told otherwise).
 /// </summary>
 public static class SampleMeet
 {
+   /// <summary>The sample workbook; sets the test environment first.</summary>
+   public static Spin.Pillars.FileSystem.File Workbook
+   {
+      get
+      {
+         Env.SetTest();
+         return Env.DefaultsDirectory.ParentDirectory.GetDirectory("Sample").GetFile("Sample.xlsx");
+      }
+   }
+
    public static Competition Import()
    {
-      Env.SetTest();
+      var workbook = Workbook;
       Spin.FlexTest.Tests.IsRunning = true;
-      return Competition.ImportFromExcel(Env.DefaultsDirectory.ParentDirectory.GetDirectory("Sample").GetFile("Sample.xlsx"), Env.DefaultsDirectory);
+      return Competition.ImportFromExcel(workbook, Env.DefaultsDirectory);
    }
 
    public static ProgressionFormat Format(this Competition competition) => competition.Formats.OfType<ProgressionFormat>().Single();
@@ -32,7 +42,7 @@ public static class SampleMeet
       }
    }
 
-   public static Competition Raced()
+   public static Competition Raced(Round disqualifiedIn = Round.SemiFinal)
    {
       var competition = Import();
       var format = competition.Format();
@@ -43,9 +53,9 @@ public static class SampleMeet
          if (!race.Round.IsSeeded)
             race.Round.Seed();
          Record(race);
-         if (!sanctioned && race.Round.Type == Round.SemiFinal)
+         if (!sanctioned && race.Round.Type == disqualifiedIn && race.Results.FirstOrDefault(x => x.Skater.Number == 104) is { } result)
          {
-            race.Results[1].Sanctions.Add(new Sanction(race.Round.Rules.Value.Sanctions["DQ"]));
+            result.Sanctions.Add(new Sanction(race.Round.Rules.Value.Sanctions["DQ"]));
             sanctioned = true;
          }
          race.ProcessResults();

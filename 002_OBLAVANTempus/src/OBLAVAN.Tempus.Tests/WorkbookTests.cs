@@ -37,10 +37,8 @@ public class WorkbookTests
    [Fact]
    public void Workbook_FindsCellsNamedRangesAndValues()
    {
-      Env.SetTest();
-      var sample = Env.DefaultsDirectory.ParentDirectory.GetDirectory("Sample").GetFile("Sample.xlsx");
       var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tempus-wb-" + Guid.NewGuid() + ".xlsx");
-      System.IO.File.Copy(sample.PathedName, path);
+      System.IO.File.Copy(SampleMeet.Workbook.PathedName, path);
       using (var document = SpreadsheetDocument.Open(path, true))
          document.WorkbookPart.Workbook.DefinedNames = new DefinedNames(
             new DefinedName("Skaters!$A$3") { Name = "FirstNumber" },
