@@ -50,6 +50,20 @@ public abstract class SkaterMetric : ISerializable, IComparable
         return 0;
     }
 
+    /// <summary>
+    /// Compares two optional values; a missing value comes after any present one.
+    /// </summary>
+    internal static int CompareMissingLast<T>(T? x, T? y)
+        where T : struct, IComparable<T>
+    {
+        if (x.HasValue && y.HasValue)
+        {
+            return x.Value.CompareTo(y.Value);
+        }
+
+        return y.HasValue.CompareTo(x.HasValue);
+    }
+
     protected abstract void SerializeValue(JsonSerializer json);
 
     protected abstract void DeserializeValue(JsonDeserializer json);

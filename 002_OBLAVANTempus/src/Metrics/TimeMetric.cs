@@ -26,18 +26,7 @@ public class TimeMetric : SkaterMetric<TimeSpan?>
             throw new Exception($"Cannot compare metric {this.GetType().Name} to {obj?.GetType().Name}");
         }
 
-        return Compare(this._value, t._value, CompareTimes);
-    }
-
-    private static int CompareTimes(TimeSpan? x, TimeSpan? y)
-    {
-        if (x.HasValue && y.HasValue)
-        {
-            return x.Value.CompareTo(y.Value);
-        }
-
-        // Only one side (or neither) has a time: the one without comes last.
-        return y.HasValue.CompareTo(x.HasValue);
+        return Compare(this._value, t._value, CompareMissingLast);
     }
 
     /// <summary>

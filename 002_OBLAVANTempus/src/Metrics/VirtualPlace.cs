@@ -35,9 +35,9 @@ public readonly struct VirtualPlace : IComparable<VirtualPlace>, IComparable, IE
     /// </summary>
     public int CompareTo(VirtualPlace other)
     {
-        var result = CompareMissingLast(this.Group, other.Group);
+        var result = SkaterMetric.CompareMissingLast(this.Group, other.Group);
 
-        return result != 0 ? result : CompareMissingLast(this.Place, other.Place);
+        return result != 0 ? result : SkaterMetric.CompareMissingLast(this.Place, other.Place);
     }
 
     public int CompareTo(object? obj)
@@ -48,17 +48,6 @@ public readonly struct VirtualPlace : IComparable<VirtualPlace>, IComparable, IE
         }
 
         return this.CompareTo(place);
-    }
-
-    private static int CompareMissingLast<T>(T? x, T? y)
-        where T : struct, IComparable<T>
-    {
-        if (x.HasValue && y.HasValue)
-        {
-            return x.Value.CompareTo(y.Value);
-        }
-
-        return y.HasValue.CompareTo(x.HasValue);
     }
 
     public bool Equals(VirtualPlace other)
