@@ -128,7 +128,7 @@ namespace WFInstaller
             btnDownload.Enabled = lstAvailable.SelectedItem != null;
             // Install is offered only from the Local tab, and not for the version already
             // installed.
-            btnInstall.Enabled = IsInstalledTabSelected && SelectedVersion != TempusVersion.Installed;
+            btnInstall.Enabled = IsInstalledTabSelected && SelectedVersion?.Version != TempusVersion.Installed?.Version;
             btnPurge.Enabled = IsInstalledTabSelected && InstalledVersions!.Any();
         }
         private void Refresh()
