@@ -34,8 +34,8 @@ namespace WFInstaller
         List<TempusVersion> InstalledVersions { get; set; } = new();
         List<TempusVersion> AvailableVersions { get; set; } = new();
         /// <summary>
-        /// Button states and actions follow only the visible tab's list. A selection left on the
-        /// hidden tab is ignored.
+        /// Install and Purge are offered only from the visible Local tab; Delete, Download and
+        /// Install act on their own list's selection.
         /// </summary>
         bool IsInstalledTabSelected => tabControl1.SelectedTab == tabInstalled;
         /// <summary>
@@ -68,13 +68,13 @@ namespace WFInstaller
 
         private void btnDownload_Click(object sender, EventArgs e)
         {
-            SelectedVersion!.Download();
+            ((TempusVersion)lstAvailable.SelectedItem).Download();
             Refresh();
         }
 
         private void btnDelete_Click(object sender, EventArgs e)
         {
-            SelectedVersion!.Delete();
+            ((TempusVersion)lstInstalled.SelectedItem).Delete();
             Refresh();
         }
 
@@ -96,7 +96,7 @@ namespace WFInstaller
             // The current install is removed before the selected one goes in. With nothing
             // installed, this step is skipped.
             TempusVersion.Installed?.Uninstall();
-            SelectedVersion!.Install();
+            ((TempusVersion)lstInstalled.SelectedItem).Install();
             Refresh();
         }
 
@@ -128,7 +128,7 @@ namespace WFInstaller
             btnDownload.Enabled = lstAvailable.SelectedItem != null;
             // Install is offered only from the Local tab, and not for the version already
             // installed.
-            btnInstall.Enabled = IsInstalledTabSelected && SelectedVersion?.Version != TempusVersion.Installed?.Version;
+            btnInstall.Enabled = IsInstalledTabSelected && SelectedVersion != null && SelectedVersion.Version != TempusVersion.Installed?.Version;
             btnPurge.Enabled = IsInstalledTabSelected && InstalledVersions!.Any();
         }
         private void Refresh()

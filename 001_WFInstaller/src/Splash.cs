@@ -28,10 +28,10 @@ namespace WFInstaller
         }
 
         /// <summary>
-        /// This runs on every activation, so each one adds the handlers again and queues another
+        /// This runs once, when the splash is first shown: it adds the handlers and queues the
         /// check.
         /// </summary>
-        protected override void OnActivated(EventArgs e)
+        protected override void OnShown(EventArgs e)
         {
             TempusVersion.WebClient.DownloadProgressChanged += WebClient_DownloadProgressChanged;
             TempusVersion.WebClient.DownloadFileCompleted += WebClient_DownloadFileCompleted;
@@ -40,7 +40,7 @@ namespace WFInstaller
             {
                 Update();
             });
-            base.OnActivated(e);
+            base.OnShown(e);
         }
 
         /// <summary>
@@ -64,8 +64,14 @@ namespace WFInstaller
                 // This paints the new status at once, before the install steps below run.
                 Refresh();
             }));
-            TempusVersion.Desired!.FinishDownloadAsync();
-            TempusVersion.Update();
+            // A failed or cancelled download leaves no archive to install.
+            if (e.Error != null || e.Cancelled)
+                Invoke((System.Action)(() => MessageBox.Show(this, e.Error?.Message ?? "The download was cancelled.", Text)));
+            else
+            {
+                TempusVersion.Desired!.FinishDownloadAsync();
+                TempusVersion.Update();
+            }
             Invoke(Close);
         }
 
@@ -90,6 +96,9 @@ namespace WFInstaller
             {
                 components.Dispose();
             }
+            // The web client is shared and outlives the splash.
+            TempusVersion.WebClient.DownloadProgressChanged -= WebClient_DownloadProgressChanged;
+            TempusVersion.WebClient.DownloadFileCompleted -= WebClient_DownloadFileCompleted;
             base.Dispose(disposing);
         }
 

@@ -120,13 +120,13 @@ namespace OBLAVAN.Tempus
 
         private static Attempt<string> TryFetchString(string uri)
         {
-            return Retry(() => new HttpClient().DisposeAfter(x => x.GetStringAsync(uri).GetAwaiter().GetResult()), 3);
+            return Retry(() => HttpClient.GetStringAsync(uri).GetAwaiter().GetResult(), 3);
         }
 
 
         private static Attempt<string> TryFetchString(Uri uri, int attempts = 4)
         {
-            return Retry(() => new HttpClient().DisposeAfter(x => x.GetStringAsync(uri).GetAwaiter().GetResult()), attempts);
+            return Retry(() => HttpClient.GetStringAsync(uri).GetAwaiter().GetResult(), attempts);
         }
 
         public static IEnumerable<TempusVersion> EnumerateInstalled()
@@ -195,7 +195,7 @@ namespace OBLAVAN.Tempus
 
         public void Download()
         {
-            var tempfile = OsFile.Parse(DownloadFileName);
+            var tempfile = DownloadFile;
 
             if (tempfile.Exists())
                 tempfile.Delete();
@@ -205,7 +205,7 @@ namespace OBLAVAN.Tempus
 
         public void DownloadAsync()
         {
-            var tempfile = OsFile.Parse(DownloadFileName);
+            var tempfile = DownloadFile;
 
             if (tempfile.Exists())
                 tempfile.Delete();
@@ -239,7 +239,7 @@ namespace OBLAVAN.Tempus
             if (!ArchiveFile.Exists())
                 throw new Exception("Archive does not exist");
 
-            if (Installed == this)
+            if (Installed?.Version == Version)
                 throw new Exception("Already installed");
 
             using (var ms = ArchiveFile.OpenRead())
@@ -273,14 +273,14 @@ namespace OBLAVAN.Tempus
             }
 
 
-            if (Env.AutoInstallUpdates && Desired.IsDownloaded)
+            if (Env.AutoInstallUpdates && Desired?.IsDownloaded == true)
             {
                 Desired.Install();
                 Desired.Launch();
                 return(true);
             }
 
-            if (Env.AutoDownloadUpdates && !Desired.IsDownloaded)
+            if (Env.AutoDownloadUpdates && Desired?.IsDownloaded == false)
             {
                 Desired.DownloadAsync();
                 return(false);
@@ -288,7 +288,7 @@ namespace OBLAVAN.Tempus
 
 
 
-            Installed.Launch();
+            Installed?.Launch();
 
             return(true);
         }

@@ -76,12 +76,12 @@ public class TempusVersionTests : IClassFixture<ReleaseServerFixture>, IDisposab
       UseSettings(server.Address);
    }
 
-   private void UseSettings(string webDeployAddress, string? installedVersion = null)
+   private void UseSettings(string webDeployAddress, string? installedVersion = null, bool autoUpdates = true)
    {
       // The download folder exists once Splash has run.
       SysIO.Directory.CreateDirectory(_downloads);
       new MachineSettings { DownloadDirectory = _downloads, WebDeployAddress = webDeployAddress, InstalledVersion = installedVersion }.Save();
-      new UserSettings { AutoDownloadUpdates = true, AutoInstallUpdates = true }.Save();
+      new UserSettings { AutoDownloadUpdates = autoUpdates, AutoInstallUpdates = autoUpdates }.Save();
       Env.SetInstalled();
       // Installed is static and only set when the settings name a version: clear what an
       // earlier test left.
@@ -109,6 +109,32 @@ public class TempusVersionTests : IClassFixture<ReleaseServerFixture>, IDisposab
 
       Assert.Equal(V("v1.0"), TempusVersion.Latest);
       Assert.Equal(V("v1.0"), TempusVersion.Desired);
+   }
+
+   [Fact]
+   public void Detect_GivesUpOnAnUnansweringServerWithinTheTimeout()
+   {
+      // Connections are taken by the listener's backlog but never answered.
+      var silent = new TcpListener(IPAddress.Loopback, 0);
+      silent.Start();
+      try
+      {
+         var watch = System.Diagnostics.Stopwatch.StartNew();
+         UseSettings($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/");
+         Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), watch.Elapsed.ToString());
+      }
+      finally { silent.Stop(); }
+   }
+
+   [Fact]
+   public void Update_WithNothingInstalledAndNothingToGet_LaunchesNothing()
+   {
+      UseSettings($"http://127.0.0.1:{ReleaseServerFixture.FreePort()}/");
+      Assert.True(TempusVersion.Update());
+
+      UseSettings(_server.Address, autoUpdates: false);
+      Assert.True(TempusVersion.Update());
+      Assert.Empty(TempusVersion.EnumerateInstalled());
    }
 
    [Fact]
