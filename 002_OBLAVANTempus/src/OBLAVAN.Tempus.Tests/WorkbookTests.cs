@@ -58,4 +58,67 @@ public class WorkbookTests
       Assert.True(CellReference.Parse("H6").IsNull(skaters));
       Assert.False(CellReference.Parse("H5").IsNull(skaters));
    }
+
+   [Fact]
+   public void CellReference_ReadsAndWritesCellValues()
+   {
+      var data = new SheetData(new Row(
+         new Cell { CellReference = "A1", CellValue = new CellValue("35868.75") },
+         new Cell { CellReference = "B1", CellValue = new CellValue("7") },
+         new Cell { CellReference = "C1", CellValue = new CellValue("0"), DataType = CellValues.SharedString }) { RowIndex = 1 });
+      Assert.Equal(7, CellReference.Parse("Skaters!$B$1").GetValue(data, typeof(int)));
+      Assert.Equal(new DateTime(1998, 3, 14, 18, 0, 0), CellReference.Parse("A1").GetValue(data, typeof(DateTime)));
+      var culture = System.Globalization.CultureInfo.CurrentCulture;
+      try
+      {
+         System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+         Assert.Equal(35868.75, CellReference.Parse("A1").GetValue(data, typeof(double)));
+      }
+      finally
+      {
+         System.Globalization.CultureInfo.CurrentCulture = culture;
+      }
+
+      CellReference.Parse("B1").SetValue(data, "X");
+      CellReference.Parse("B1").SetValue(data, "Y");
+      Assert.Equal("Y", CellReference.Parse("B1").Find(data).InnerText);
+      CellReference.Parse("C1").SetValue(data, (object)5);
+      Assert.Null(CellReference.Parse("C1").Find(data).DataType);
+   }
+
+   private static Competition ImportSkaters(Action<Worksheet> edit)
+   {
+      using var stream = new System.IO.MemoryStream();
+      using (var source = SampleMeet.Workbook.OpenRead())
+         source.CopyTo(stream);
+      using (var document = SpreadsheetDocument.Open(stream, true))
+         edit(((WorksheetPart)document.WorkbookPart.GetPartById(document.WorkbookPart.Workbook.Descendants<Sheet>().Single(x => x.Name == "Skaters").Id)).Worksheet);
+      stream.Position = 0;
+      return Competition.LoadXml(stream, Env.DefaultsDirectory);
+   }
+
+   [Theory]
+   [InlineData(true)]
+   [InlineData(false)]
+   public void Import_EmptyHeaderCellKeepsLaterColumnsInPlace(bool stored)
+   {
+      // The Tags header (I2) is left empty, as a cell without a value or as no cell at all.
+      var competition = ImportSkaters(sheet =>
+      {
+         var cell = sheet.Descendants<Cell>().Single(x => x.CellReference == "I2");
+         if (stored)
+            cell.RemoveAllChildren();
+         else
+            cell.Remove();
+         cell.DataType = null;
+      });
+      Assert.Equal(TimeSpan.FromMilliseconds(42730), competition.Skaters.Single(x => x.Number == 104).SeedTimes[500]);
+   }
+
+   [Fact]
+   public void Import_BirthDateWithATimePart()
+   {
+      var competition = ImportSkaters(sheet => sheet.Descendants<Cell>().Single(x => x.CellReference == "E6").CellValue = new CellValue("36900.5"));
+      Assert.Equal(new DateTime(2001, 1, 9, 12, 0, 0), competition.Skaters.Single(x => x.Number == 104).DateOfBirth);
+   }
 }

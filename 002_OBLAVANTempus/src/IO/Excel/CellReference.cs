@@ -33,9 +33,9 @@ namespace OBLAVAN.Tempus.IO.Excel
                 return false;
             }
 
-            // The full input text is kept as Reference, so a sheet-qualified or absolute input
-            // keeps that form when compared against cell references in Find.
-            reference = new CellReference(match.Groups["sheet"].Value, match.Groups["column"].Value, int.Parse(match.Groups["row"].Value), text);
+            // Reference takes the plain column-row form, without sheet or dollar signs, so it
+            // matches the cell references compared in Find.
+            reference = new CellReference(match.Groups["sheet"].Value, match.Groups["column"].Value, int.Parse(match.Groups["row"].Value));
             return true;
         }
 
@@ -103,8 +103,7 @@ namespace OBLAVAN.Tempus.IO.Excel
             if (row == null)
                 return null;
 
-            // Compares against Reference as given, so a reference parsed from text with a sheet
-            // name or dollar signs finds no cell here.
+            // Compares against Reference, which parsing leaves without sheet or dollar signs.
             return row.Elements<Cell>().FirstOrDefault(x => x.CellReference == Reference);
         }
 
@@ -120,13 +119,13 @@ namespace OBLAVAN.Tempus.IO.Excel
             // The typed branches throw when the cell is missing; only the fallback text path
             // tolerates a null cell.
             if (type == typeof(double))
-                return double.Parse(cell.CellValue.Text);
+                return double.Parse(cell.CellValue.Text, System.Globalization.CultureInfo.InvariantCulture);
 
             if (type == typeof(decimal))
-                return decimal.Parse(cell.CellValue.Text, System.Globalization.NumberStyles.Float);
+                return decimal.Parse(cell.CellValue.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 
             if (type == typeof(System.DateTime))
-                return System.DateTime.FromOADate(int.Parse(cell.CellValue.Text));
+                return System.DateTime.FromOADate(double.Parse(cell.CellValue.Text, System.Globalization.CultureInfo.InvariantCulture));
             
             if (type == typeof(int))
                 return int.Parse(cell.CellValue.Text);
@@ -135,12 +134,13 @@ namespace OBLAVAN.Tempus.IO.Excel
         }
 
         /// <summary>
-        /// Writes the value's ToString form without setting a data type; requires the cell to
-        /// already exist.
+        /// Writes the value's ToString form and clears the data type, so an earlier text type does
+        /// not stay on the value; requires the cell to already exist.
         /// </summary>
         public void SetValue(SheetData sheet, object value)
         {
             var cell = Find(sheet);
+            cell.DataType = null;
             cell.CellValue = new CellValue(value.ToString());
         }
         
@@ -152,9 +152,9 @@ namespace OBLAVAN.Tempus.IO.Excel
 
             var cell = Find(sheet);
             cell.DataType = new EnumValue<CellValues>(CellValues.InlineString);
-            // Appends the inline string instead of setting CellValue, so the cell must exist and
-            // any earlier inline string child stays in place.
-            cell.Append(new InlineString(new Text(value.ToString())));
+            // Replaces any earlier value or inline string; the cell must exist.
+            cell.CellValue = null;
+            cell.InlineString = new InlineString(new Text(value.ToString()));
         }
 
         public void SetValue(SheetData sheet, System.DateTime value)

@@ -37,7 +37,7 @@ namespace OBLAVAN.Tempus.IO.Excel
             var lookup = ColumnAliases.ToDictionary(x => x.Item1.ToLower(), x => x.Item2);
             var aliases = ColumnAliases.Select(x => (x.Item1.ToLower().Replace(" ", ""), x.Item2));
 
-            var columns = Workbook.ReadTableColumnHeaders(Sheet, columnOffset, rowOffset).Where(x => x != null).Select(x => x.Trim()).ToList();
+            var columns = Workbook.ReadTableColumnHeaders(Sheet, columnOffset, rowOffset).Select(x => x?.Trim() ?? "").ToList();
             for (int i = 0; i < columns.Count; i++)
             {
                 // Spaces are removed before matching, so "Start Number" is also tried as an enum

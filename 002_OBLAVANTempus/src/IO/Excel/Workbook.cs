@@ -14,10 +14,6 @@ namespace OBLAVAN.Tempus.IO.Excel {
 
         private SharedStringTable _sharedStrings;
 
-        /// <summary>
-        /// The workbook is left non-writable in this path even when the stream was opened with
-        /// writable set to true.
-        /// </summary>
         public static Workbook Open(System.IO.Stream stream, bool writable = false) {
             var workbook = new Workbook(SpreadsheetDocument.Open(stream, writable));
             return workbook;
@@ -34,9 +30,9 @@ namespace OBLAVAN.Tempus.IO.Excel {
 
         public Workbook(SpreadsheetDocument document) {
             Document = document;
-            Writable = false;
-            // Throws when the workbook has no shared string table part.
-            _sharedStrings = Document.WorkbookPart.GetPartsOfType<SharedStringTablePart>().First().SharedStringTable;
+            Writable = document.FileOpenAccess == System.IO.FileAccess.ReadWrite;
+            // A workbook without text cells has no shared string table part.
+            _sharedStrings = Document.WorkbookPart.GetPartsOfType<SharedStringTablePart>().FirstOrDefault()?.SharedStringTable;
         }
 
         public Workbook(File file, bool writable) {
@@ -50,7 +46,7 @@ namespace OBLAVAN.Tempus.IO.Excel {
 
         private void Open() {
             Document = SpreadsheetDocument.Open(File.PathedName, Writable);
-            _sharedStrings = Document.WorkbookPart.GetPartsOfType<SharedStringTablePart>().First().SharedStringTable;
+            _sharedStrings = Document.WorkbookPart.GetPartsOfType<SharedStringTablePart>().FirstOrDefault()?.SharedStringTable;
         }
 
         internal bool TryFindSheet(string name, out SheetData sheet) {
@@ -58,9 +54,7 @@ namespace OBLAVAN.Tempus.IO.Excel {
         }
 
         internal SheetData FindSheet(string name, bool caseSensitive = false) {
-            // Only the search text is upper-cased; with the default case-insensitive compare that
-            // makes no difference, but a case-sensitive search only finds upper-case sheet names.
-            StringValue sheet_id = Document.WorkbookPart.Workbook.Descendants<Sheet>().FirstOrDefault(x => string.Compare(x.Name, name.ToUpper(), !caseSensitive) == 0)?.Id;
+            StringValue sheet_id = Document.WorkbookPart.Workbook.Descendants<Sheet>().FirstOrDefault(x => string.Compare(x.Name, name, !caseSensitive) == 0)?.Id;
 
             if (sheet_id is null)
                 return null;
@@ -76,9 +70,10 @@ namespace OBLAVAN.Tempus.IO.Excel {
             // Counts stored rows, not row numbers, so blank rows missing from the file are not
             // counted by rowOffset; First throws when no row remains.
             var row = data.Elements<Row>().Skip(rowOffset).First();
-            // Skips stored cells, so an empty cell absent from the file shifts every later header
-            // left.
-            return row.Elements<Cell>().Skip(columnOffset).Select(y => ReadCellValue(y));
+            // Read by column position up to the last stored cell, so an empty cell absent from the
+            // file gives null in its place.
+            var columns = row.Elements<Cell>().Select(x => CellReference.Parse(x.CellReference).Column + 1).DefaultIfEmpty(0).Max();
+            return EnumerateCells(row, columnOffset, Math.Max(0, columns - columnOffset));
         }
 
         internal IEnumerable<IEnumerable<string>> ReadTable(SheetData data, int columns, int columnOffset, int rowOffset = 0) {
@@ -91,7 +86,7 @@ namespace OBLAVAN.Tempus.IO.Excel {
         }
 
         private static bool RowIsEmpty(Row row, int cells, int cellOffset = 0) {
-            return row.Elements<Cell>().Skip(cellOffset).Take(cells).All(x => string.IsNullOrWhiteSpace(x.CellValue?.Text));
+            return row.Elements<Cell>().Where(x => Enumerable.Range(cellOffset, cells).Contains(CellReference.Parse(x.CellReference).Column)).All(x => string.IsNullOrWhiteSpace(x.CellValue?.Text));
         }
 
         private string ReadCellValue(Cell cell) {
@@ -125,13 +120,13 @@ namespace OBLAVAN.Tempus.IO.Excel {
         /// Gets a specific cell from the document
         /// </summary>
         public Cell FindCell(CellReference reference) {
-            if (reference.Sheet is null)
+            if (string.IsNullOrEmpty(reference.Sheet))
                 throw new ArgumentException($@"Cell Reference must have Sheet Value", nameof(reference));
 
+            // Null when the sheet, row or cell is not present.
             var sheet = FindSheet(reference.Sheet);
-            // First throws when the row or cell is not present, instead of returning null.
-            var row = sheet.Elements<Row>().First(x => (x.RowIndex ?? 0) == reference.Row);
-            var cell = row.Elements<Cell>().First(x => x.CellReference == reference.RelativeToSheet);
+            var row = sheet?.Elements<Row>().FirstOrDefault(x => (x.RowIndex ?? 0) == reference.Row);
+            var cell = row?.Elements<Cell>().FirstOrDefault(x => x.CellReference == reference.RelativeToSheet);
 
             return cell;
         }

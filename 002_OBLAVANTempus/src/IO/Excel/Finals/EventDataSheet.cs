@@ -208,7 +208,7 @@ public class EventDataSheet : ExcelDataSheet<EventColumn, Skater>
             var unSpecifiedRound = rows.Select(x => x.FinalsDistance).Distinct().SelectMany(x => x.Rounds)
                 .First(x => x.Number == 0);
             throw new Exception(
-                $"Event #{unSpecifiedRound.Number} is not consistent with the specified qualification table for the other rounds in the distance");
+                $"Event #{rows.First(x => ReferenceEquals(x.FinalsDistance, unSpecifiedRound.Distance)).Number} is not consistent with the specified qualification table for the other rounds in the distance");
         }
     }
 

@@ -92,9 +92,11 @@ namespace OBLAVAN.Tempus.IO.Excel.Finals
                         return new Attempt($"{Distance} is not a valid distance");
                     }
 
-                    // Assert makes a bad time cell throw here instead of coming back as a failed
-                    // Attempt.
-                    _parsedTime = Parsing.TryParseExcelTime(Time).Assert();
+                    if (!Parsing.TryParseExcelTime(Time).Succeeded(ref _parsedTime))
+                    {
+                        return new Attempt($"{Time} is not a valid time");
+                    }
+
                     return Attempt.Successful;
                 }
 
@@ -260,9 +262,9 @@ namespace OBLAVAN.Tempus.IO.Excel.Finals
         private static bool TryParseDate(string date, Attempt attempt) { var test = TryParseDate(date); attempt = test; return (bool)attempt; }
         private static Attempt<DateTime> TryParseDate(string date)
         {
-            // A plain whole number is read as an Excel serial day, for example 45000 becomes
-            // FromOADate(45000); any other text goes to DateTime.TryParse.
-            if (int.TryParse(date, out var daysSinceStart))
+            // A plain number is read as an Excel serial day, for example 45000 becomes
+            // FromOADate(45000) and 45000.5 noon that day; any other text goes to DateTime.TryParse.
+            if (double.TryParse(date, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var daysSinceStart))
             {
                 return DateTime.FromOADate(daysSinceStart);
             }
