@@ -47,7 +47,7 @@ namespace OBLAVAN.Tempus
             set => OverrideValue = value;
         }
 
-        public bool IsInherited => OverrideValue == null;
+        public bool IsInherited => !DoNotInherit && OverrideValue == null;
 
         /// <summary>
         /// Throws when the wrapper itself is null.

@@ -7,12 +7,12 @@ namespace OBLAVAN.Tempus
     public class Organization : ISerializable
     {
         /// <summary>
-        /// Holds only an explicitly set short code, because the getter prefers Abbreviation.
+        /// Holds only an explicitly set short code; the getter falls back to Abbreviation.
         /// </summary>
         private string _abbreviation3;
         /// <summary>
-        /// Counter shared by all organizations. It is not persisted, so the IDs it hands out can
-        /// clash with IDs that were loaded.
+        /// Counter shared by all organizations. It is not persisted; setting an ID, as loading does,
+        /// moves it past that ID, so the IDs it hands out do not clash with IDs that were loaded.
         /// </summary>
         private static int _nextID;
 
@@ -31,17 +31,16 @@ namespace OBLAVAN.Tempus
             IsActive = source.ParseProperty<bool>("Active", false).OrDefault(true).Value
         };
 
-        public int ID { get; set; }
+        public int ID { get; set { field = value; _nextID = Math.Max(_nextID, value + 1); } }
 
         public string Name { get; set; }
 
         public string Abbreviation { get; set; }
 
         /// <summary>
-        /// Returns Abbreviation whenever that is non-null, so the stored three-letter value shows
-        /// only when Abbreviation is null.
+        /// Returns the stored three-letter value, or Abbreviation when none is stored.
         /// </summary>
-        public string Abbreviation3 { get => Abbreviation ?? _abbreviation3; set => _abbreviation3 = value; }
+        public string Abbreviation3 { get => _abbreviation3 ?? Abbreviation; set => _abbreviation3 = value; }
 
         public OrganizationType Type { get; set; }
 
@@ -74,9 +73,10 @@ namespace OBLAVAN.Tempus
             json.Write(nameof(Name), Name);
             json.Write(nameof(Abbreviation), Abbreviation);
             // Writes the backing field rather than the property, so Abbreviation is not copied
-            // into it. IsActive is neither written nor read back.
+            // into it. A missing Active flag reads back as active, as in Parse.
             json.Write(nameof(Abbreviation3), _abbreviation3);
             json.Write(nameof(Type), Type);
+            json.Write("Active", IsActive);
         }
 
         void ISerializable.Deserialize(JsonDeserializer json)
@@ -86,6 +86,7 @@ namespace OBLAVAN.Tempus
             Abbreviation = json.Read<string>(nameof(Abbreviation));
             _abbreviation3 = json.Read<string>(nameof(Abbreviation3));
             Type = json.Read<OrganizationType>(nameof(Type));
+            IsActive = json.Read<bool?>("Active") ?? true;
         }
     }
 }

@@ -81,8 +81,8 @@ namespace OBLAVAN.Tempus
 
         public PointSchedule Clone()
         {
-            // Shares the same points array and drops GroupRestriction.
-            return new PointSchedule(Points, Name);
+            // Copies the points array, so editing the clone's points leaves this schedule alone.
+            return new PointSchedule(Points.ToArray(), Name, GroupRestriction?.ToArray());
         }
 
         public override string ToString()
@@ -91,18 +91,20 @@ namespace OBLAVAN.Tempus
         }
 
         /// <summary>
-        /// GroupRestriction is not persisted, so a deserialized schedule applies to every group.
+        /// A schedule read without GroupRestriction applies to every group.
         /// </summary>
         void ISerializable.SerializeTo(JsonSerializer json)
         {
             json.Write(nameof(Name), Name);
             json.Write(nameof(Points), Points);
+            json.Write(nameof(GroupRestriction), GroupRestriction);
         }
 
         void ISerializable.Deserialize(JsonDeserializer json)
         {
             Name = json.Read<string>(nameof(Name));
             Points = json.Read<decimal[]>(nameof(Points));
+            GroupRestriction = json.Read<char[]>(nameof(GroupRestriction));
         }
     }
 }

@@ -32,10 +32,9 @@ public class RuleGenerator
 
     internal JObject Source { get; private set; }
     /// <summary>
-    /// Subtracts table values, which are not rule names, so a table set is only left out when its
-    /// property name equals its table value.
+    /// Every rule set except the qualification table sets, which cannot be requested directly.
     /// </summary>
-    public IEnumerable<string> RootRules => _rules.Keys.Except(_qualificationTables.Keys);
+    public IEnumerable<string> RootRules => _rules.Keys.Where(x => !_rules[x].ContainsKey("Qualification Table"));
 
     private Dictionary<(string ruleName, string qualificationTable), Rules> _cache = new Dictionary<(string ruleName, string qualificationTable), Rules>();
 

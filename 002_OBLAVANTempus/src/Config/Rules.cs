@@ -156,6 +156,7 @@ namespace OBLAVAN.Tempus.Config
         void ISerializable.SerializeTo(JsonSerializer json)
         {
             json.Write(nameof(Name), Name);
+            json.Write(nameof(QualificationTable), QualificationTable);
             json.Write(nameof(Sanctions), Sanctions);
             json.Write(nameof(PointSchedule), PointSchedule);
             json.Write(nameof(QualifyingRounds), QualifyingRounds);
@@ -173,6 +174,7 @@ namespace OBLAVAN.Tempus.Config
         void ISerializable.Deserialize(JsonDeserializer json)
         {
             Name = json.Read<string>(nameof(Name));
+            QualificationTable = json.Read<string>(nameof(QualificationTable));
 
             // Files at version 4 or below carry no sanctions, so Sanctions keeps whatever value it
             // already had.

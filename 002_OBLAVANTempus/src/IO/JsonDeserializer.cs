@@ -16,11 +16,13 @@ namespace OBLAVAN.Tempus.IO
 
         public JsonDeserializer(JObject context, string? type = null)
         {
-            // The header is parsed here only to take the format version and to check the content
-            // type; the type check is skipped when no type is given.
+            // The header gives the format version and the content type; the type check is skipped
+            // when no type is given.
             var file = new JsonFile(context);
 
+            _context = context;
             Version = file.FormatVersion;
+            ContentType = file.ContentType;
             if (type != null && type != file.ContentType)
             {
                 throw new Exception($"Exptected file type '{type}', but read type '{file.ContentType}'");
@@ -59,7 +61,7 @@ namespace OBLAVAN.Tempus.IO
             var jobj = (JObject)JsonConvert.DeserializeObject(source);
             var deserializer = new JsonDeserializer(jobj, type);
             var items = deserializer.Deserialize((JArray)jobj["Content"], typeof(T));
-            return items.Cast<T>();
+            return items.Cast<T>().ToList();
         }
         public static IEnumerable<T> ParseArray<T>(Stream source)
             where T : ISerializable
@@ -80,7 +82,7 @@ namespace OBLAVAN.Tempus.IO
 
         private IEnumerable<ISerializable?> Deserialize(JArray source, Type type)
         {
-            return source.OfType<JObject>().Select(x => Deserialize(x, type));
+            return source.OfType<JObject>().Select(x => ReadChild(x, type));
         }
 
         private ISerializable? Deserialize(JObject source, Type type)
@@ -258,8 +260,8 @@ namespace OBLAVAN.Tempus.IO
             // values [1, 2] the result is a→1, b→2. Duplicate keys make ToDictionary throw.
             _stack.Push(_context);
             _context = (JObject)_context[name];
-            List<TKey> keys = Read<List<TKey>>("Keys");
-            List<TValue> values = typeof(TValue).IsValueType ? Read<TValue[]>("Values").ToList() : Read<List<TValue>>("Values");
+            List<TKey> keys = !typeof(TKey).IsAssignableTo(typeof(ISerializable)) ? Read<TKey[]>("Keys").ToList() : Read<List<TKey>>("Keys");
+            List<TValue> values = !typeof(TValue).IsAssignableTo(typeof(ISerializable)) ? Read<TValue[]>("Values").ToList() : Read<List<TValue>>("Values");
             _context = _stack.Pop();
 
             return Enumerable.Range(0, keys.Count).ToDictionary(x => keys[x], x => values[x]);
@@ -270,8 +272,9 @@ namespace OBLAVAN.Tempus.IO
         /// <summary>
         /// Readers are built once per type and cached in _readers. Generic types other than
         /// Nullable must be IEnumerable&lt;&gt; or List&lt;&gt; whose element is a value type or
-        /// ISerializable. Other types go through ReadChild when they are ISerializable and through
-        /// ParseProperty otherwise.
+        /// ISerializable. Lists of a value type, like other types that are not ISerializable, go
+        /// through ParseProperty; lists of ISerializable go through ReadChildren and other
+        /// ISerializable types through ReadChild.
         /// </summary>
         public T? Read<T>(string name)
         {
@@ -287,11 +290,12 @@ namespace OBLAVAN.Tempus.IO
                         {
                             throw new Exception(ga.Name + " must implement ISerializable");
                         }
-                        _readers[typeof(T)] = gtd == typeof(IEnumerable<>)
-                            ? ConstructReadChildren(ga)
-                            : gtd == typeof(List<>)
+                        if (!ga.IsValueType)
+                            _readers[typeof(T)] = gtd == typeof(IEnumerable<>)
                                 ? ConstructReadChildren(ga)
-                                : throw new NotSupportedException(gtd.ToString());
+                                : gtd == typeof(List<>)
+                                    ? ConstructReadChildren(ga)
+                                    : throw new NotSupportedException(gtd.ToString());
                     }
                 }
 

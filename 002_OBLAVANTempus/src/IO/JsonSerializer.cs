@@ -95,9 +95,7 @@ namespace OBLAVAN.Tempus.IO
             // in full once and as a back-reference afterwards.
             foreach (var item in source)
             {
-                serializer.WriteStartObject(item);
-                item.SerializeTo(serializer);
-                serializer.WriteEndObject();
+                serializer.Write(item, null);
             }
 
             destination.WriteEndArray();
@@ -150,7 +148,7 @@ namespace OBLAVAN.Tempus.IO
             {
                 // Elements are tagged with their runtime type only when the declared element type
                 // is abstract, because the reader could not create an abstract type on its own.
-                Write2(propertyName, items.Cast<ISerializable>(), typeof(T).IsAbstract);
+                Write2(propertyName, items?.Cast<ISerializable>(), typeof(T).IsAbstract);
             }
             else Write3(propertyName, items);
         }
@@ -166,12 +164,18 @@ namespace OBLAVAN.Tempus.IO
 
             // With OmitEmptyArrays, an empty collection writes no property at all, and the reader
             // then sees it as missing.
-            if (OmitEmptyArrays && !items.Any())
+            if (OmitEmptyArrays && items != null && !items.Any())
             {
                 return;
             }
 
             Writer.WritePropertyName(propertyName);
+            if (items == null)
+            {
+                Writer.WriteNull();
+                return;
+            }
+
             Writer.WriteStartArray();
             if (includeTypeInfo)
             {
@@ -244,11 +248,11 @@ namespace OBLAVAN.Tempus.IO
             }
 
             Writer.WritePropertyName(propertyName);
-            // For an abstract declared type, the tag written is the declared type's name, not the
-            // runtime type's name.
+            // For an abstract declared type, the tag written is the runtime type's name, which the
+            // reader creates in its place.
             if (typeof(T).IsAbstract)
             {
-                return Write(item, typeof(T).FullName!);
+                return Write(item, item?.GetType().FullName);
 
             }
 
@@ -265,12 +269,17 @@ namespace OBLAVAN.Tempus.IO
 
             // An empty dictionary is omitted like an empty array, and the reader then returns null
             // for it.
-            if (OmitEmptyArrays && items.Count == 0)
+            if (OmitEmptyArrays && items?.Count == 0)
             {
                 return false;
             }
 
             Writer.WritePropertyName(propertyName);
+            if (items == null)
+            {
+                Writer.WriteNull();
+                return false;
+            }
 
             Writer.WriteStartObject();
             Write("Keys", items.Keys);

@@ -1,6 +1,8 @@
 using OBLAVAN.Tempus.Config;
 using OBLAVAN.Tempus.Formats.Progression;
 using OBLAVAN.Tempus.Formats.Progression.Tables;
+using OBLAVAN.Tempus.IO;
+using Newtonsoft.Json.Linq;
 using Spin.Pillars.FileSystem.OS;
 
 namespace OBLAVAN.Tempus.Tests;
@@ -18,6 +20,7 @@ public class PresetsTests
       var selection = presets.PointSchedules["OBLAVAN Selection"];
       Assert.Equal(15m, selection[2, 'A']);
       Assert.Equal(0m, selection[2, 'B']);
+      Assert.Equal(0m, JsonDeserializer.Parse<PointSchedule>(JsonSerializer.Serialize(selection))[2, 'B']);
       Assert.Equal(0m, presets.PointSchedules["OBLAVAN Standard"][12]);
       Assert.Equal(1m, presets.PointSchedules["Participation"][5]);
       Assert.Equal("OBLAVAN", presets.Organizations.USSpeedskating.Name);
@@ -47,12 +50,31 @@ public class PresetsTests
       Assert.Equal(new[] { 5m, 3m, 2m, 1m, 0m }, direct.PointSchedule.Points);
       Assert.Equal("OBLAVAN Standard Competition", rules["OBLAVAN Standard Competition", "Unknown"].Name);
       Assert.Throws<ArgumentException>(() => rules["Direct Final"]);
+      var renamed = new RuleGenerator(JObject.Parse("""{ "Standard": {}, "Direct Final Set": { "Qualification Table": "Direct Final" } }"""), new());
+      Assert.Equal(new[] { "Standard" }, renamed.RootRules);
 
       var clone = selection.Clone();
       clone.OverallClassification[0].Metric = Metrics.MetricType.FinishTime;
       clone.Sanctions.Clear();
+      clone.PointSchedule.Points[0] = 99m;
+      Assert.Equal(0m, clone.PointSchedule[2, 'B']);
+      Assert.Equal(20m, selection.PointSchedule[1]);
       Assert.Equal(Metrics.MetricType.Points, selection.OverallClassification[0].Metric);
       Assert.Equal(5, selection.Sanctions.Count);
+   }
+
+   [Fact]
+   public void Organizations_FoundByThreeLetterCodeAndNewOnesNumberedAfterTheLoaded()
+   {
+      Env.SetTest();
+      var organizations = Presets.Load(Env.DefaultsDirectory).Organizations;
+      organizations.Add(Organization.Parse(JObject.Parse("""{ "ID": 5, "Name": "Riverside", "Abbreviation": "RIVSC", "Abbreviation3": "RIV", "Type": "Club" }""")));
+
+      Assert.True(organizations.FindOrCreate("RIV", out var riverside));
+      Assert.Equal(5, riverside.ID);
+      organizations.FindOrCreate("Eastside", out _);
+      organizations.FindOrCreate("Westside", out _);
+      Assert.Equal(organizations.Count, organizations.Select(x => x.ID).Distinct().Count());
    }
 
    [Fact]

@@ -79,6 +79,52 @@ public class SettingsTests : IDisposable
       Assert.Same(AutomationPreferences.Default, AutomationPreferences.Load(missing));
       Assert.False(missing.Exists());
    }
+
+   private class Numbers : ISerializable
+   {
+      public List<int> Values = new();
+      public Dictionary<string, int> Lanes = new();
+      public Numbers? Next;
+
+      void ISerializable.SerializeTo(JsonSerializer json)
+      {
+         json.Write("Values", Values);
+         json.Write("Lanes", Lanes);
+         json.Write("Next", Next);
+      }
+
+      void ISerializable.Deserialize(JsonDeserializer json)
+      {
+         Values = json.Read<List<int>>("Values")!;
+         Lanes = json.Read<string, int>("Lanes")!;
+         Next = json.Read<Numbers>("Next");
+      }
+   }
+
+   [Fact]
+   public void Json_ReadsValueListsAndDictionaries()
+   {
+      var numbers = new Numbers { Values = { 3, 1 }, Lanes = { ["A"] = 2, ["B"] = 5 } };
+
+      var loaded = JsonDeserializer.Parse<Numbers>(JsonSerializer.Serialize(numbers));
+
+      Assert.Equal(new[] { 3, 1 }, loaded.Values);
+      Assert.Equal(numbers.Lanes, loaded.Lanes);
+   }
+
+   [Fact]
+   public void Json_ArrayItemsWrittenEarlierStayBackReferences()
+   {
+      var b = new Numbers();
+      var a = new Numbers { Next = b };
+      var c = new Numbers();
+      c.Next = c;
+
+      var loaded = JsonDeserializer.ParseArray<Numbers>(JsonSerializer.ToString(new[] { a, b, c })).ToList();
+
+      Assert.Same(loaded[0].Next, loaded[1]);
+      Assert.Same(loaded[2], loaded[2].Next);
+   }
 }
 
 [Collection("Env")]
