@@ -41,12 +41,15 @@ public class Competition : ISerializable, IInheritable<Rules>
       File                        source,
       Directory                   defaults,
       SheetTypes                  sheets = SheetTypes.All)
-      => await ImportFromExcelAsync
+   {
+      using var x = await source.OpenReadAsync();
+      return await ImportFromExcelAsync
          (
-            await source.OpenReadAsync(),
+            x,
             defaults,
             sheets
          );
+   }
 
    public static Competition ImportFromExcel
    (

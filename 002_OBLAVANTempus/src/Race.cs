@@ -32,7 +32,7 @@ namespace OBLAVAN.Tempus
         /// </summary>
         public static int ComputeRaceBySerpentine(int rank, int races)
         {
-            return Math.Abs((((rank - 1) % (races * 2)) / races) * (races + 1) - ((rank - 1) % races) - 1);
+            return Math.Abs((((rank - 1) % (races * 2)) / races) * (races + 1) - ((rank - 1) % races) - 1) - 1;
         }
 
         /// <summary>

@@ -68,6 +68,8 @@ public class CompetitionTests
          semis.Races.Select(x => Numbers(x.SkaterAssignments.OrderBy(a => a.Position).Select(a => a.Skater))).OrderBy(x => x[0]));
       Assert.All(semis.Races, x => Assert.Equal(new[] { 1, 2, 3, 4, 5 }, x.SkaterAssignments.Select(a => a.Position)));
       Assert.Equal(new[] { 201, 202, 203, 204, 205 }, Numbers(competition.Distance("Junior Women", 1000).Rounds.Single().Races.Single().Skaters));
+      // Ranks 1 to 6 over three races snake 0, 1, 2, 2, 1, 0.
+      Assert.Equal(new[] { 0, 1, 2, 2, 1, 0 }, Enumerable.Range(1, 6).Select(x => Race.ComputeRaceBySerpentine(x, 3)));
    }
 
    [Fact]

@@ -355,7 +355,7 @@ namespace OBLAVAN.Tempus.Formats.Progression
             }
             else if (Distance.QualificationTable.Value.Name == "Super Final")
             {
-                LoadEliminationFinals();
+                LoadSuperFinal();
                 return;
             }
 

@@ -20,7 +20,7 @@ public class QualificationTable : ISerializable
 	/// Everything from the first '#' to the end of the line is dropped, so a name or round cannot
 	/// contain '#'.
 	/// </summary>
-	private static Regex _commentParser = new Regex(@"#.+", RegexOptions.Compiled);
+	private static Regex _commentParser = new Regex(@"#.*", RegexOptions.Compiled);
 
 	private static string RemoveComments(string line)
 	{

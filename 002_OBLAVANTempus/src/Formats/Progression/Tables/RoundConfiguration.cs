@@ -97,9 +97,9 @@ public class RoundConfiguration : ISerializable
     public int Qualifiers => DirectQualifiers == null ? 0 : (DirectQualifiers * Races) + NextFastestSkaters ?? 0;
 
     /// <summary>
-    /// Relies on the following round having an enum value one lower.
+    /// Relies on the following round having an enum value one higher.
     /// </summary>
-    public Round? NextRound => Type == Round.Final ? null : Type - 1;
+    public Round? NextRound => Type == Round.Final ? null : Type + 1;
 
     /// <summary>
     /// SkatersOnLine is an array, so the clone shares it with this instance.
