@@ -52,7 +52,7 @@ namespace OBLAVAN.Tempus
         public DateTime? DateOfBirth { get; set; }
 
         public int? BirthAge =>
-            DateOfBirth.HasValue ? (int)((DateTime.Now - DateOfBirth.Value).TotalDays/365) : (int?) null;
+            GetSkaterAge(DateTime.Now);
 
         public Organization Club
         {
@@ -91,7 +91,8 @@ namespace OBLAVAN.Tempus
             if (DateOfBirth == null) return null;
             var now = asOf ?? Env.Clock.Time;
             var offset = yearStart != null ? yearStart.Value - new DateTime(yearStart.Value.Year, 1, 1) : TimeSpan.Zero;
-            return (int) ((now - DateOfBirth.Value - offset).TotalDays/365);
+            var date = now - offset;
+            return date.Year - DateOfBirth.Value.Year - (date < DateOfBirth.Value.AddYears(date.Year - DateOfBirth.Value.Year) ? 1 : 0);
         }
 
         public int? Number 

@@ -31,6 +31,17 @@ public class ParsingTests
    }
 
    [Fact]
+   public void SkaterAge_CountsLeapDays()
+   {
+      // two days before the 24th birthday, six leap days later
+      var skater = new Skater(new Competition(new Config.Presets(new(), new(), new(), null!))) { DateOfBirth = new DateTime(2000, 6, 12) };
+      Assert.Equal(23, skater.GetSkaterAge(new DateTime(2024, 6, 10)));
+
+      skater.DateOfBirth = DateTime.Today.AddYears(-24).AddDays(2);
+      Assert.Equal(23, skater.BirthAge);
+   }
+
+   [Fact]
    public void TryParseExcelTime_ReadsADayFractionAndFallsBackToText()
    {
       Assert.Equal(new TimeSpan(0, 0, 1, 2, 500), Parsing.TryParseExcelTime((62.5 / 86400).ToString("R")).Result);

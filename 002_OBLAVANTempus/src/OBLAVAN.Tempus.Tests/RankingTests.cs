@@ -84,4 +84,19 @@ public class RankingTests
       // points come back as a JSON float; a composite place comes back as int
       Assert.Equal(ranked[1].Factors.Take(5).Select(x => x.value), loaded.Factors.Take(5).Select(x => x.value));
    }
+
+   [Fact]
+   public void SkaterRankMetrics_SkatersOutOfTheLastRound()
+   {
+      // 104 is disqualified in his semi-final and races no final; 101 wins the A final, 107 the B final
+      var distance = SampleMeet.Raced().Distance("Senior Men", 500);
+
+      // without a current race each skater's own race from his furthest round counts
+      var places = SkaterRankMetrics.Compute(distance.Skaters, new RankingFactor(RankingLevel.Race, RankingMetric.Place), distance).ToList();
+      Assert.Equal((1, 1), ((int?)places.Single(x => x.Skater.Number == 101).Factors[0].value, (int?)places.Single(x => x.Skater.Number == 107).Factors[0].value));
+
+      // no points in the final compares as 0 points against the finalists' points
+      var points = SkaterRankMetrics.Compute(distance.Skaters, new RankingFactor(RankingLevel.Round, RankingMetric.Points), distance.Rounds.Last()).ToList();
+      Assert.Equal((101, 104), (points.First().Skater.Number, points.Last().Skater.Number));
+   }
 }

@@ -18,7 +18,7 @@ public class SkaterRankMetrics : ISerializable, IComparable<SkaterRankMetrics>
     private static Dictionary<RankingMetric, object?> MetricDefaults = new()
     {
         { RankingMetric.Place, 1000 },
-        { RankingMetric.Points, 0 },
+        { RankingMetric.Points, 0m },
         { RankingMetric.Block, 0 },
         { RankingMetric.Time, TimeSpan.FromHours(3) },
         { RankingMetric.Sanction, 0 },
@@ -125,10 +125,11 @@ public class SkaterRankMetrics : ISerializable, IComparable<SkaterRankMetrics>
     }
     private static long MakeComposite(IEnumerable<int> source, int width)
     {
-        // Packs one place per heat, width bits each, with the first result ending up in the
-        // highest bits, so compositions compare first-heat-first. Each place is masked to its low
+        // Packs one place per heat, width bits each; the source is reversed, so the last result
+        // ends up in the highest bits and compositions compare latest-heat-first, earlier heats
+        // breaking ties (as Upgrade turns Composite into Last). Each place is masked to its low
         // width bits; with width 3, places 8 and up wrap (31 keeps only 7). Example: places 2,5
-        // give (2<<3)|5 = 21. A 64-bit accumulator holds 21 fields of width 3 before the earliest
+        // give (5<<3)|2 = 42. A 64-bit accumulator holds 21 fields of width 3 before the latest
         // ones shift out.
         return (long)source.Reverse().Aggregate(0UL, (x, y) => x << width | (uint)(~(-1 << width) & y));
     }
@@ -375,11 +376,13 @@ public class SkaterRankMetrics : ISerializable, IComparable<SkaterRankMetrics>
                 {
                     var race = Race;
 
-                    // Without a current race, the race from the furthest round in the distance is
-                    // used; the order puts the highest round type last.
+                    // Without a current race, the skater's race from the furthest round he reached
+                    // in the distance is used; the order puts his own results last and, among
+                    // them, the highest round type last. Without any result of his in the distance
+                    // another skater's race is taken, which gives him no results.
                     if (Race is null && Distance is not null)
                     {
-                        race = Distance.AllResults.OrderBy(x => (x.Race as ProgressionRace)!.Group.Round.Type).Select(x => x.Race).LastOrDefault();
+                        race = Distance.AllResults.OrderBy(x => x.Skater == Skater).ThenBy(x => (x.Race as ProgressionRace)!.Group.Round.Type).Select(x => x.Race).LastOrDefault();
                     }
 
                     AssertValid(race, nameof(Race));
