@@ -108,8 +108,13 @@ public class ReportsTests
    [Fact]
    public void CsvAndFixedWidth_RenderTheRows()
    {
-      var lines = ((ICsvReport)RaceResultsReport.Generate(Men500.Rounds.First())).Render().Split(Environment.NewLine);
-      Assert.Contains(",104,Dmitri Ekholm,0:42.930,Lakeview Skating Club,DQ", lines);
+      var results = RaceResultsReport.Generate(Men500.Rounds.First());
+      var heat = results.Groups.Single().Heats.Last();
+      heat.Results[0] = heat.Results[0] with { Points = 5 };
+      var lines = ((ICsvReport)results).Render().Split(Environment.NewLine);
+      // the points column stays, empty or not, so the status lines up on every row of the heat
+      Assert.EndsWith(",5,Q", lines.Single(x => x.StartsWith($"1,{heat.Results[0].SkaterNumber},")));
+      Assert.Contains(",104,\"Dmitri Ekholm\",0:42.930,\"Lakeview Skating Club\",,DQ", lines);
       var analysis = ((ICsvReport)DistanceClassificationAnalysisReport.Generate(Men500)).Render().Split(Environment.NewLine);
       Assert.Equal("Rank,No,Name,Affil,Skater Status,Points,Last Rnd/Dst,Last Grp/Dst,Back Pl/Dst,Time/Dst,", analysis.Single(x => x.StartsWith("Rank,")));
       Assert.StartsWith("7,107,\"G. Holm\",\"Northside Speed Club\",\"Rookie, Local\",2,", analysis.Single(x => x.StartsWith("7,")));
@@ -134,14 +139,16 @@ public class ReportsTests
       var lanes = LaneReport.Load(file);
       Assert.Equal((ReportType.LaneAnalysis, "Lanes"), (lanes.Type, lanes.FileName));
       Assert.Equal("101, Adam Berg, 1, 0:41.870, A, 1, moved", new CsvLaneReport(lanes).Generate().Split(Environment.NewLine)[4]);
-      Assert.Equal("101  1        0:41.870A    1  moved", new FixedWidthLaneReport(lanes).Generate().Split(Environment.NewLine).Single(x => x.StartsWith("101")));
+      var fixedWidth = new FixedWidthLaneReport(lanes).Generate().Split(Environment.NewLine);
+      Assert.Equal("#    Pos          SeedGrp  Heat", fixedWidth[0]);
+      Assert.Equal("101  1        0:41.870A    1  moved", fixedWidth.Single(x => x.StartsWith("101")));
 
       file.Write(@"{ 'CompetitionName': 'Sample', 'RoundName': 'Semi-Finals', 'Groups': [ { 'Name': 'Group A', 'DirectQualifiers': 2, 'ExtraQualifiers': 2,
          'Races': [ { 'Name': 'Heat 1', 'Assignments': [ { 'Position': 1, 'SkaterNumber': 101, 'SkaterName': 'Adam Berg', 'SkaterAffiliation': 'NSC' } ] } ] } ] }".Replace('\'', '"'));
       var start = StartListReport.Load(file);
       file.Delete();
       Assert.Equal(ReportType.StartList, start.Type);
-      Assert.Equal(new[] { "Sample", "Semi-Finals", "Start List", "", "Group A+(2)", "Heat 1", "1,101,Adam Berg,NSC", "" },
+      Assert.Equal(new[] { "Sample", "Semi-Finals", "Start List", "", "Group A+(2)", "Heat 1", "1,101,\"Adam Berg\",\"NSC\"", "" },
          new CsvStartListReport(start).Generate().Split(Environment.NewLine)[..8]);
    }
 }

@@ -57,7 +57,7 @@ public class DistanceClassificationAnalysisReport : Report, ICsvReport
             // Throws if a ranked skater has no number.
             yield return new Row(skater.Rank, skater.Skater.Number!.Value, skater.Skater.AbbreviatedName,
                 skater.Skater.Club?.Name ?? skater.Skater.Affiliation, skater.Skater.Tags.Join(", "),
-                points[skater.Skater], skater?.Factors.Select(x => x.Text).ToList() ?? new());
+                points[skater.Skater], skater.Factors?.Select(x => x.Text).ToList() ?? new());
         }
     }
 

@@ -43,7 +43,7 @@ public class OverallClassificationAnalysisReport : Report, ICsvReport
             // Virtual ranks get a null rank. Club name is preferred over the free-text
             // affiliation. A missing factor list becomes an empty list, so each row always carries
             // a list.
-            yield return new Row(rank.IsVirtual ? null : rank.Rank, rank.Skater.Number.Value, rank.Skater.DisplayName, rank.Skater.Club?.Name ?? rank.Skater.Affiliation, rank?.Factors.Select(x => x.Text).ToList() ?? new());
+            yield return new Row(rank.IsVirtual ? null : rank.Rank, rank.Skater.Number.Value, rank.Skater.DisplayName, rank.Skater.Club?.Name ?? rank.Skater.Affiliation, rank.Factors?.Select(x => x.Text).ToList() ?? new());
         }
     }
 

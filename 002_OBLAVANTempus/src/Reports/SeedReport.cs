@@ -87,8 +87,8 @@ public class SeedReport : Report
 				Heat: null,
 				OriginalHeat: null,
 				Group: null,
-				PreviousGroup: null,
-				PreviousStatus: exclusion.Sanction != null ? ((ProgressionRace)exclusion.Sanction.Race).Group.ShorthandName : null,
+				PreviousGroup: exclusion.Sanction != null ? ((ProgressionRace)exclusion.Sanction.Race).Group.ShorthandName : null,
+				PreviousStatus: exclusion.ToString(),
 				PreviousTime: null,
 				Seed: null,
 				Lane: null

@@ -49,15 +49,15 @@ public class CsvRaceResultsReport : CsvReportViewModel
             // so each part keeps its original order.
             foreach (var result in heat.Results.OrderByDescending(x => x.FinishPlace.HasValue))
             {
-                csv.Append($"{result.FinishPlace},{result.SkaterNumber},{result.SkaterName},{result.Time?.ToSkateResult()},{result.Club},");
+                csv.Append($"{result.FinishPlace},{result.SkaterNumber},\"{result.SkaterName}\",{result.Time?.ToSkateResult()},\"{result.Club}\",");
 
-                // When there are no points, the column and its comma are both left out, so Status
-                // moves one column to the left on those rows.
+                // When there are no points, the column is left empty, so Status stays in the same
+                // column on every row.
                 if (result.Points.HasValue)
                 {
                     csv.Append(result.Points);
-                    csv.Append(',');
                 }
+                csv.Append(',');
 
                 csv.Append(result.Status);
                 csv.AppendLine();

@@ -34,7 +34,7 @@ public class CsvSeedReport : CsvReportViewModel
         {
             // Each factor is wrapped in quotes so that commas inside a factor's text do not split
             // the column.
-            csv.AppendLine(new object?[] { seed.Number, seed.Name, seed.PreviousGroup, seed.PreviousStatus }.Concat(seed.Factors.Select(x => $"\"{x}\"")).Concat(new object[] { seed.OriginalHeat, seed.Heat, seed.Group }).Join(",", ", "));
+            csv.AppendLine(new object?[] { seed.Number, $"\"{seed.Name}\"", seed.PreviousGroup, seed.PreviousStatus }.Concat(seed.Factors.Select(x => $"\"{x}\"")).Concat(new object[] { seed.OriginalHeat, seed.Heat, seed.Group }).Join(",", ", "));
         }
 
         return csv.ToString();

@@ -56,7 +56,7 @@ public class CsvStartListReport : CsvReportViewModel
 
                 foreach (var assignment in race.Assignments)
                 {
-                    csv.AppendLine($"{assignment.Position},{assignment.SkaterNumber},{assignment.SkaterName},{assignment.SkaterAffiliation}");
+                    csv.AppendLine($"{assignment.Position},{assignment.SkaterNumber},\"{assignment.SkaterName}\",\"{assignment.SkaterAffiliation}\"");
                 }
                 // The blank line follows each race, not each group, so group headers have no
                 // separator of their own.

@@ -27,16 +27,16 @@ public class FixedWidthLaneReport : FixedWidthReportViewModel
             result.AppendLine();
         }
 
-        // The header words do not follow the column order of the rows below, which put seeds
-        // before group and heat.
-        result.Append($"#    Grp  Heat ");
+        // The header words follow the column order of the rows below, which put seeds before
+        // group and heat.
+        result.Append($"#    Pos  ");
 
         foreach (var source in Report!.SeedSources)
         {
             result.Append($"{source,12}");
         }
 
-        result.AppendLine();
+        result.AppendLine("Grp  Heat");
 
         // Rows are sorted by group only; within a group they keep the order of Report.Seeds.
         foreach (var seed in Report!.Seeds.OrderBy(x => x.Group))
