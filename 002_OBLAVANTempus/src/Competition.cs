@@ -42,10 +42,10 @@ public class Competition : ISerializable, IInheritable<Rules>
       Directory                   defaults,
       SheetTypes                  sheets = SheetTypes.All)
    {
-      using var x = await source.OpenReadAsync();
+      using var stream = await source.OpenReadAsync();
       return await ImportFromExcelAsync
          (
-            x,
+            stream,
             defaults,
             sheets
          );
