@@ -116,6 +116,18 @@ public class WorkbookTests
    }
 
    [Fact]
+   public void Import_TableEndsAtARowWithOnlyANoteRightOfIt()
+   {
+      var competition = ImportSkaters(sheet =>
+      {
+         var data = sheet.Descendants<SheetData>().Single();
+         var last = data.Elements<Row>().Last().RowIndex.Value;
+         data.Append(new Row(new Cell { CellReference = $"Z{last + 1}", CellValue = new CellValue("15") }) { RowIndex = last + 1 });
+      });
+      Assert.Equal(15, competition.Skaters.Count);
+   }
+
+   [Fact]
    public void Import_BirthDateWithATimePart()
    {
       var competition = ImportSkaters(sheet => sheet.Descendants<Cell>().Single(x => x.CellReference == "E6").CellValue = new CellValue("36900.5"));
