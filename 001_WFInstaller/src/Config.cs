@@ -14,7 +14,7 @@ namespace WFInstaller
         private Button btnBrowseSettings;
         private GroupBox grpFiles;
         private Button btnResetSettings;
-        private GroupBox groupBox1;
+        private GroupBox grpVersions;
         private Button btnDelete;
         private Button btnPurge;
         private Button btnDownload;
@@ -22,7 +22,7 @@ namespace WFInstaller
         private Button btnLaunch;
         private Button btnClose;
         private Button btnRefresh;
-        private TabControl tabControl1;
+        private TabControl tabVersions;
         private TabPage tabInstalled;
         private TabPage tabAvailable;
         private ListBox lstInstalled;
@@ -37,7 +37,7 @@ namespace WFInstaller
         /// Install and Purge are offered only from the visible Local tab; Delete, Download and
         /// Install act on their own list's selection.
         /// </summary>
-        bool IsInstalledTabSelected => tabControl1.SelectedTab == tabInstalled;
+        bool IsInstalledTabSelected => tabVersions.SelectedTab == tabInstalled;
         /// <summary>
         /// This is null when nothing is selected in the visible tab's list.
         /// </summary>
@@ -46,9 +46,7 @@ namespace WFInstaller
         public Config()
         {
             InitializeComponent();
-            // Calls to Refresh in this class go to the private method below, not to
-            // Control.Refresh. They reload the lists and do not just repaint.
-            Refresh();
+            RefreshAll();
         }
 
         private void btnBrowseSettings_Click(object sender, EventArgs e)
@@ -60,22 +58,22 @@ namespace WFInstaller
         {
             OBLAVAN.Tempus.Config.MachineSettings.Reset();
             OBLAVAN.Tempus.Config.UserSettings.Reset();
-            // Detection runs after both resets and before Refresh, so the redraw reads whatever
+            // Detection runs after both resets and before RefreshAll, so the redraw reads whatever
             // detection leaves behind.
             TempusVersion.Detect();
-            Refresh();
+            RefreshAll();
         }
 
         private void btnDownload_Click(object sender, EventArgs e)
         {
             ((TempusVersion)lstAvailable.SelectedItem).Download();
-            Refresh();
+            RefreshAll();
         }
 
         private void btnDelete_Click(object sender, EventArgs e)
         {
             ((TempusVersion)lstInstalled.SelectedItem).Delete();
-            Refresh();
+            RefreshAll();
         }
 
         /// <summary>
@@ -88,7 +86,7 @@ namespace WFInstaller
             {
                 item.Delete();
             }
-            Refresh();
+            RefreshAll();
         }
 
         private void btnInstall_Click(object sender, EventArgs e)
@@ -97,7 +95,7 @@ namespace WFInstaller
             // installed, this step is skipped.
             TempusVersion.Installed?.Uninstall();
             ((TempusVersion)lstInstalled.SelectedItem).Install();
-            Refresh();
+            RefreshAll();
         }
 
         private void btnClose_Click(object sender, EventArgs e)
@@ -129,9 +127,9 @@ namespace WFInstaller
             // Install is offered only from the Local tab, and not for the version already
             // installed.
             btnInstall.Enabled = IsInstalledTabSelected && SelectedVersion != null && SelectedVersion.Version != TempusVersion.Installed?.Version;
-            btnPurge.Enabled = IsInstalledTabSelected && InstalledVersions!.Any();
+            btnPurge.Enabled = IsInstalledTabSelected && InstalledVersions.Any();
         }
-        private void Refresh()
+        private void RefreshAll()
         {
             lblInstalledVersion.Text = "Installed Version: " + (TempusVersion.Installed?.ToString() ?? "None");
             btnUninstall.Visible = TempusVersion.Installed != null;
@@ -197,7 +195,7 @@ namespace WFInstaller
         private void btnUninstall_Click(object sender, EventArgs e)
         {
             TempusVersion.Installed!.Uninstall();
-            Refresh();
+            RefreshAll();
         }
 
         protected override void Dispose(bool disposing)
@@ -215,9 +213,9 @@ namespace WFInstaller
             btnBrowseSettings = new Button();
             grpFiles = new GroupBox();
             btnResetSettings = new Button();
-            groupBox1 = new GroupBox();
+            grpVersions = new GroupBox();
             btnBrowseDownloads = new Button();
-            tabControl1 = new TabControl();
+            tabVersions = new TabControl();
             tabInstalled = new TabPage();
             lstInstalled = new ListBox();
             tabAvailable = new TabPage();
@@ -232,8 +230,8 @@ namespace WFInstaller
             lblInstalledVersion = new Label();
             btnUninstall = new Button();
             grpFiles.SuspendLayout();
-            groupBox1.SuspendLayout();
-            tabControl1.SuspendLayout();
+            grpVersions.SuspendLayout();
+            tabVersions.SuspendLayout();
             tabInstalled.SuspendLayout();
             tabAvailable.SuspendLayout();
             SuspendLayout();
@@ -269,21 +267,21 @@ namespace WFInstaller
             btnResetSettings.UseVisualStyleBackColor = true;
             btnResetSettings.Click += btnResetSettings_Click;
             // 
-            // groupBox1
+            // grpVersions
             // 
-            groupBox1.Controls.Add(btnBrowseDownloads);
-            groupBox1.Controls.Add(tabControl1);
-            groupBox1.Controls.Add(btnRefresh);
-            groupBox1.Controls.Add(btnInstall);
-            groupBox1.Controls.Add(btnDownload);
-            groupBox1.Controls.Add(btnDelete);
-            groupBox1.Controls.Add(btnPurge);
-            groupBox1.Location = new Point(12, 120);
-            groupBox1.Name = "groupBox1";
-            groupBox1.Size = new Size(258, 202);
-            groupBox1.TabIndex = 2;
-            groupBox1.TabStop = false;
-            groupBox1.Text = "Versions";
+            grpVersions.Controls.Add(btnBrowseDownloads);
+            grpVersions.Controls.Add(tabVersions);
+            grpVersions.Controls.Add(btnRefresh);
+            grpVersions.Controls.Add(btnInstall);
+            grpVersions.Controls.Add(btnDownload);
+            grpVersions.Controls.Add(btnDelete);
+            grpVersions.Controls.Add(btnPurge);
+            grpVersions.Location = new Point(12, 120);
+            grpVersions.Name = "grpVersions";
+            grpVersions.Size = new Size(258, 202);
+            grpVersions.TabIndex = 2;
+            grpVersions.TabStop = false;
+            grpVersions.Text = "Versions";
             // 
             // btnBrowseDownloads
             // 
@@ -295,15 +293,15 @@ namespace WFInstaller
             btnBrowseDownloads.UseVisualStyleBackColor = true;
             btnBrowseDownloads.Click += btnBrowseDownloads_Click;
             // 
-            // tabControl1
+            // tabVersions
             // 
-            tabControl1.Controls.Add(tabInstalled);
-            tabControl1.Controls.Add(tabAvailable);
-            tabControl1.Location = new Point(11, 24);
-            tabControl1.Name = "tabControl1";
-            tabControl1.SelectedIndex = 0;
-            tabControl1.Size = new Size(157, 166);
-            tabControl1.TabIndex = 9;
+            tabVersions.Controls.Add(tabInstalled);
+            tabVersions.Controls.Add(tabAvailable);
+            tabVersions.Location = new Point(11, 24);
+            tabVersions.Name = "tabVersions";
+            tabVersions.SelectedIndex = 0;
+            tabVersions.Size = new Size(157, 166);
+            tabVersions.TabIndex = 9;
             // 
             // tabInstalled
             // 
@@ -447,13 +445,13 @@ namespace WFInstaller
             Controls.Add(lblInstalledVersion);
             Controls.Add(btnClose);
             Controls.Add(btnLaunch);
-            Controls.Add(groupBox1);
+            Controls.Add(grpVersions);
             Controls.Add(grpFiles);
             Name = "Config";
             Text = "Configure Tempus";
             grpFiles.ResumeLayout(false);
-            groupBox1.ResumeLayout(false);
-            tabControl1.ResumeLayout(false);
+            grpVersions.ResumeLayout(false);
+            tabVersions.ResumeLayout(false);
             tabInstalled.ResumeLayout(false);
             tabAvailable.ResumeLayout(false);
             ResumeLayout(false);

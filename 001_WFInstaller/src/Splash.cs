@@ -10,21 +10,21 @@ namespace WFInstaller
     public class Splash : Form
     {
         private System.ComponentModel.IContainer components = null;
-        private PictureBox pictureBox1;
-        private Label label1;
-        private ProgressBar progressBar1;
+        private PictureBox picSplash;
+        private Label lblStatus;
+        private ProgressBar prgDownload;
 
         public Splash()
         {
             InitializeComponent();
             // The label is reparented onto the picture so its Transparent background shows the
             // image, not the form.
-            label1.Parent = pictureBox1;
-            label1.BackColor = Color.Transparent;
-            label1.ForeColor = Color.White;
-            label1.Text = "Loading...";
+            lblStatus.Parent = picSplash;
+            lblStatus.BackColor = Color.Transparent;
+            lblStatus.ForeColor = Color.White;
+            lblStatus.Text = "Loading...";
 
-            progressBar1.Parent = pictureBox1;
+            prgDownload.Parent = picSplash;
         }
 
         /// <summary>
@@ -38,16 +38,16 @@ namespace WFInstaller
             // The check runs on a pool thread, so UI changes from it go through Invoke.
             ThreadPool.QueueUserWorkItem(x =>
             {
-                Update();
+                UpdateTempus();
             });
             base.OnShown(e);
         }
 
         /// <summary>
-        /// This hides Control.Update. The splash closes here only when Update returns true;
+        /// The splash closes here only when TempusVersion.Update returns true;
         /// otherwise it waits for the download events.
         /// </summary>
-        private void Update()
+        private void UpdateTempus()
         {
             if (TempusVersion.Update())
             {
@@ -59,8 +59,8 @@ namespace WFInstaller
         {
             Invoke((System.Action)(() =>
             {
-                progressBar1.Visible = false;
-                label1.Text = "Installing...";
+                prgDownload.Visible = false;
+                lblStatus.Text = "Installing...";
                 // This paints the new status at once, before the install steps below run.
                 Refresh();
             }));
@@ -79,13 +79,13 @@ namespace WFInstaller
         {
             Invoke((System.Action)(() =>
             {
-                if (!progressBar1.Visible)
+                if (!prgDownload.Visible)
                 {
-                    progressBar1.Visible = true;
-                    label1.Text = "Downloading...";
+                    prgDownload.Visible = true;
+                    lblStatus.Text = "Downloading...";
                 }
                 // ProgressPercentage runs 0–100, which matches the bar's default range.
-                progressBar1.Value = e.ProgressPercentage;
+                prgDownload.Value = e.ProgressPercentage;
                 Refresh();
             }));
         }
@@ -105,56 +105,56 @@ namespace WFInstaller
         #region Windows Form Designer generated code
         private void InitializeComponent()
         {
-            pictureBox1 = new PictureBox();
-            label1 = new Label();
-            progressBar1 = new ProgressBar();
-            ((System.ComponentModel.ISupportInitialize)pictureBox1).BeginInit();
+            picSplash = new PictureBox();
+            lblStatus = new Label();
+            prgDownload = new ProgressBar();
+            ((System.ComponentModel.ISupportInitialize)picSplash).BeginInit();
             SuspendLayout();
             // 
-            // pictureBox1
+            // picSplash
             // 
-            pictureBox1.Image = WFInstaller.Properties.Resources.tempus_splash_modified_copy;
-            pictureBox1.Location = new Point(0, 0);
-            pictureBox1.Name = "pictureBox1";
-            pictureBox1.Size = new Size(614, 614);
-            pictureBox1.SizeMode = PictureBoxSizeMode.StretchImage;
-            pictureBox1.TabIndex = 0;
-            pictureBox1.TabStop = false;
+            picSplash.Image = WFInstaller.Properties.Resources.tempus_splash_modified_copy;
+            picSplash.Location = new Point(0, 0);
+            picSplash.Name = "picSplash";
+            picSplash.Size = new Size(614, 614);
+            picSplash.SizeMode = PictureBoxSizeMode.StretchImage;
+            picSplash.TabIndex = 0;
+            picSplash.TabStop = false;
             // 
-            // label1
+            // lblStatus
             // 
-            label1.BackColor = Color.Transparent;
-            label1.Font = new Font("Segoe UI", 12F, FontStyle.Bold, GraphicsUnit.Point);
-            label1.ForeColor = SystemColors.ButtonFace;
-            label1.Location = new Point(0, 534);
-            label1.Name = "label1";
-            label1.Size = new Size(614, 21);
-            label1.TabIndex = 1;
-            label1.Text = "This is a status message";
-            label1.TextAlign = ContentAlignment.MiddleCenter;
+            lblStatus.BackColor = Color.Transparent;
+            lblStatus.Font = new Font("Segoe UI", 12F, FontStyle.Bold, GraphicsUnit.Point);
+            lblStatus.ForeColor = SystemColors.ButtonFace;
+            lblStatus.Location = new Point(0, 534);
+            lblStatus.Name = "lblStatus";
+            lblStatus.Size = new Size(614, 21);
+            lblStatus.TabIndex = 1;
+            lblStatus.Text = "This is a status message";
+            lblStatus.TextAlign = ContentAlignment.MiddleCenter;
             // 
-            // progressBar1
+            // prgDownload
             // 
-            progressBar1.Location = new Point(126, 574);
-            progressBar1.Name = "progressBar1";
-            progressBar1.Size = new Size(368, 23);
-            progressBar1.TabIndex = 2;
-            progressBar1.Visible = false;
+            prgDownload.Location = new Point(126, 574);
+            prgDownload.Name = "prgDownload";
+            prgDownload.Size = new Size(368, 23);
+            prgDownload.TabIndex = 2;
+            prgDownload.Visible = false;
             // 
             // Splash
             // 
             AutoScaleDimensions = new SizeF(7F, 15F);
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new Size(613, 611);
-            Controls.Add(progressBar1);
-            Controls.Add(label1);
-            Controls.Add(pictureBox1);
+            Controls.Add(prgDownload);
+            Controls.Add(lblStatus);
+            Controls.Add(picSplash);
             FormBorderStyle = FormBorderStyle.None;
             Name = "Splash";
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterScreen;
             Text = "Splash Screen";
-            ((System.ComponentModel.ISupportInitialize)pictureBox1).EndInit();
+            ((System.ComponentModel.ISupportInitialize)picSplash).EndInit();
             ResumeLayout(false);
         }
         #endregion
