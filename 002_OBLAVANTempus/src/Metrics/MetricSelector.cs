@@ -248,7 +248,7 @@ namespace OBLAVAN.Tempus.Metrics {
           case MetricType.Points: {
             return Create(
               FindResults(skater, context)
-                .Select(x => (object?)x?.Race)
+                .Select(x => x?.Race)
                 .OfType<ProgressionRace>()
                 .Select(x => x.Group.Round.Distance)
                 .Distinct()
@@ -273,21 +273,21 @@ namespace OBLAVAN.Tempus.Metrics {
           case MetricType.Round: {
             return Create(
               FindResults(skater, context)
-                .Select(x => x != null ? ((ProgressionRace)(object)x.Race).Group.Round.Type : (Round?) null)
+                .Select(x => x != null ? ((ProgressionRace)x.Race).Group.Round.Type : (Round?) null)
             );
           }
 
           case MetricType.Group: {
             return Create(
               FindResults(skater, context)
-                .Select(x => x != null ? ((ProgressionRace)(object)x.Race).Group.Letter : (char?)null)
+                .Select(x => x != null ? ((ProgressionRace)x.Race).Group.Letter : (char?)null)
             );
           }
           
           case MetricType.Qualifier: {
             return Create(
               FindResults(skater, context)
-                .Select(x => x != null ? (x?.QualificationType ?? QualificationType.None) : (QualificationType?)null)
+                .Select(x => x != null ? x.QualificationType : (QualificationType?)null)
             );
           }
 
