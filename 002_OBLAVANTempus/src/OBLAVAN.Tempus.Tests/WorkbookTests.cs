@@ -51,8 +51,8 @@ public class WorkbookTests
       Assert.Equal(2, Assert.IsType<RowReference>(names["FirstSkaters"]).Count);
       Assert.Equal("500", workbook.FindCell("events!$D$2").CellValue.Text);
 
-      using var document2 = SpreadsheetDocument.Open(path, false);
-      var skaters = ((WorksheetPart)document2.WorkbookPart.GetPartById(document2.WorkbookPart.Workbook.Descendants<Sheet>().Single(x => x.Name == "Skaters").Id)).Worksheet.GetFirstChild<SheetData>();
+      using var reopened = SpreadsheetDocument.Open(path, false);
+      var skaters = ((WorksheetPart)reopened.WorkbookPart.GetPartById(reopened.WorkbookPart.Workbook.Descendants<Sheet>().Single(x => x.Name == "Skaters").Id)).Worksheet.GetFirstChild<SheetData>();
       Assert.Equal(101, CellReference.Parse("A3").GetValue(skaters, typeof(int)));
       Assert.Equal(new DateTime(1998, 3, 14), CellReference.Parse("E3").GetValue(skaters, typeof(DateTime)));
       Assert.True(CellReference.Parse("H6").IsNull(skaters));
