@@ -62,7 +62,7 @@ namespace OBLAVAN.Tempus.Formats.Progression
             var races = Races.OrderBy(x => x.Number).ToList();
             // Both snapshots must be taken before the clear below, which empties the same lists.
             // Duplicate race numbers would throw here.
-            var summative = Races.ToDictionary(x => x.Number, x => x.Results.ToList());
+            var recordedResults = Races.ToDictionary(x => x.Number, x => x.Results.ToList());
             var assignments = Races.ToDictionary(x => x.Number, x => x.SkaterAssignments.ToList());
             // reset all assignments
             foreach (var race in races)
@@ -91,18 +91,18 @@ namespace OBLAVAN.Tempus.Formats.Progression
                 {
                     VerifyAssignments(race, verify);
                 }
-                race.FakeResults(summative[number > 0 ? number : race.Number]);
+                race.FakeResults(recordedResults[number > 0 ? number : race.Number]);
                 race.ProcessResults(AutomationPreferences.Full);
 
                 // Results are checked only once the whole round is raced, because processing may
                 // change the results of earlier races in the round.
                 if (round.IsRaced)
                 {
-                    foreach (var group in round.Races)
+                    foreach (var roundRace in round.Races)
                     {
-                        if (summative[group.Number].Count > 0)
+                        if (recordedResults[roundRace.Number].Count > 0)
                         {
-                            VerifyResults(group, group.Results, summative.Values.SelectMany(x => x).Where(x => x.Race.Event == round));
+                            VerifyResults(roundRace, roundRace.Results, recordedResults.Values.SelectMany(x => x).Where(x => x.Race.Event == round));
                         }
                     }
                 }
@@ -130,7 +130,6 @@ namespace OBLAVAN.Tempus.Formats.Progression
         }
         private void VerifyResults(ProgressionRace race, IEnumerable<RaceResult> results, IEnumerable<RaceResult> against)
         {
-            var round = race.Group;
             var dict = against.ToDictionary(x => x.Skater);
             foreach (var r in results)
             {
@@ -161,13 +160,13 @@ namespace OBLAVAN.Tempus.Formats.Progression
                 }
             }
 
-            var sa = race.SkaterAssignments.ToList();
-            var an = assignments.ToList();
+            var actual = race.SkaterAssignments.ToList();
+            var expected = assignments.ToList();
 
-            var dictionary = sa.ToDictionary(x => x.Skater);
+            var dictionary = actual.ToDictionary(x => x.Skater);
 
             // match up the positions based on skater
-            foreach (var assignment in an)
+            foreach (var assignment in expected)
             {
                 // Throws KeyNotFound if a recorded skater was not seeded into this race.
                 if (assignment.Position != dictionary[assignment.Skater].Position)
