@@ -58,9 +58,9 @@ namespace OBLAVAN.Tempus.Formats.Progression
         }
         public void SeedFirstRounds()
         {
-            foreach(var x in Distances.Where(x => x.Rounds.Any()))
+            foreach(var distance in Distances.Where(x => x.Rounds.Any()))
             {
-                x.SeedFirstRound();
+                distance.SeedFirstRound();
             }
         }
         /// <summary>
@@ -105,10 +105,10 @@ namespace OBLAVAN.Tempus.Formats.Progression
                 CombinedDistanceRanking.Remove(distance.Value);
 
                 // Only Recalculate the specified distance
-                var race = Distances.Where(x => x.Meters == distance.Value).ToList();
-                if (race.Any(x => x.AllResults.Any()))
+                var distances = Distances.Where(x => x.Meters == distance.Value).ToList();
+                if (distances.Any(x => x.AllResults.Any()))
                 {
-                    CombinedDistanceRanking[distance.Value] = ComputedSkaterRank.Compute(Division.Skaters, Rules.Value.CombinedDistanceClassification, new SelectorContext(race.First())).ToList();
+                    CombinedDistanceRanking[distance.Value] = ComputedSkaterRank.Compute(Division.Skaters, Rules.Value.CombinedDistanceClassification, new SelectorContext(distances.First())).ToList();
                 }
             }
             else

@@ -435,9 +435,9 @@ namespace OBLAVAN.Tempus.Formats.Progression
                 {
                     // Skipping skaters enter this group from whichever group names it as its skip
                     // target; elimination distances have no skipping.
-                    var fromRound = Round.Distance.Rounds.SelectMany(x => x.Groups).FirstOrDefault(x => x.SkatersSkipTo == this);
-                    if (fromRound != null)
-                        Seed(fromRound.SkatersSkippingRound);
+                    var fromGroup = Round.Distance.Rounds.SelectMany(x => x.Groups).FirstOrDefault(x => x.SkatersSkipTo == this);
+                    if (fromGroup != null)
+                        Seed(fromGroup.SkatersSkippingRound);
                 }
             }
             // Heat order is randomised after seeding, keeping each heat's skaters together.
@@ -472,8 +472,8 @@ namespace OBLAVAN.Tempus.Formats.Progression
 
             // Heat shuffling is skipped under tests so seeding results stay repeatable.
             if (!Tests.IsRunning)
-                foreach (var qualifyResult in Next)
-                    qualifyResult.ShuffleHeats();
+                foreach (var group in Next)
+                    group.ShuffleHeats();
         }
 
         private void DeQualifySkaters()
