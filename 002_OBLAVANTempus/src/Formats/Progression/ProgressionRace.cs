@@ -48,12 +48,12 @@ namespace OBLAVAN.Tempus.Formats.Progression
 
     public bool IsConfigurationValid => ValidationError == null;
 
-    public ProgressionRace(ProgressionGroup round, int? heat = default)
+    public ProgressionRace(ProgressionGroup group, int? heat = default)
     {
-      Group = round;
+      Group = group;
       // Without an explicit heat, the race is numbered after those already in the group, so it
       // should be built before it is added to the group's races.
-      Heat = heat ?? round.Races.Count + 1;
+      Heat = heat ?? group.Races.Count + 1;
     }
 
     /// <summary>
@@ -101,13 +101,13 @@ namespace OBLAVAN.Tempus.Formats.Progression
 
       // Results without an official time sort last and get the highest places, and ties among them
       // are merged the same way.
-      var its = Results.Where( x => x.FinishPlace.HasValue ).OrderBy( x => x.FinishPlace ).ToList();
-      if( its.Count > 1 )
+      var placed = Results.Where( x => x.FinishPlace.HasValue ).OrderBy( x => x.FinishPlace ).ToList();
+      if( placed.Count > 1 )
       {
-        for( int i = 1; i < its.Count; i++ )
+        for( int i = 1; i < placed.Count; i++ )
         {
           // mark as tied
-          RaceResult curr = its[ i ], prev = its[i -1];
+          RaceResult curr = placed[ i ], prev = placed[i -1];
           // Equal official times share the earlier place, so a tie gives 1, 2, 2, 4. Because the
           // list is walked in order, a run of equal times all inherit the first place of the run.
           if( curr.OfficialTime == prev.OfficialTime )

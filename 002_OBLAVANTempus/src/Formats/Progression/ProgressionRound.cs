@@ -252,12 +252,12 @@ namespace OBLAVAN.Tempus.Formats.Progression
         /// </summary>
         /// <param name="distance">The progression distance instance to assign to the round</param>
         /// <param name="type">The round to build instances for</param>
-        /// <param name="qt">The race configuration holding the groups of the round</param>
-        public ProgressionRound(ProgressionDistance distance, Round type, Tables.RaceConfiguration qt) : this(distance, type)
+        /// <param name="config">The race configuration holding the groups of the round</param>
+        public ProgressionRound(ProgressionDistance distance, Round type, Tables.RaceConfiguration config) : this(distance, type)
         {
             // A configuration table holds groups for every round type, so only the groups matching
             // this round's type are built here.
-            foreach (var item in qt.Groups.Where(x => x.Type == type))
+            foreach (var item in config.Groups.Where(x => x.Type == type))
             {
                 Groups.Add(new ProgressionGroup(this, item));
             }
