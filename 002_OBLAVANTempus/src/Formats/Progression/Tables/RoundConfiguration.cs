@@ -171,11 +171,11 @@ public class RoundConfiguration : ISerializable
                     .Split('*')
                     .Select(int.Parse)
                     .ToList();
-                var races = expression[1];
-                var skaters = expression[0];
+                var onLine = expression[1];
+                var races = expression[0];
 
-                for (int skater = 0; skater < skaters; skater++)
-                    yield return races;
+                for (int race = 0; race < races; race++)
+                    yield return onLine;
             }
             else
                 yield return int.Parse(numberOrExpression);
