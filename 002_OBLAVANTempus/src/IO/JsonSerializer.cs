@@ -148,12 +148,12 @@ namespace OBLAVAN.Tempus.IO
             {
                 // Elements are tagged with their runtime type only when the declared element type
                 // is abstract, because the reader could not create an abstract type on its own.
-                Write2(propertyName, items?.Cast<ISerializable>(), typeof(T).IsAbstract);
+                WriteChildren(propertyName, items?.Cast<ISerializable>(), typeof(T).IsAbstract);
             }
-            else Write3(propertyName, items);
+            else WriteValues(propertyName, items);
         }
 
-        private void Write2<T>(string propertyName, IEnumerable<T> items, bool includeTypeInfo)
+        private void WriteChildren<T>(string propertyName, IEnumerable<T> items, bool includeTypeInfo)
              where T : ISerializable
 
         {
@@ -194,7 +194,7 @@ namespace OBLAVAN.Tempus.IO
             Writer.WriteEndArray();
         }
 
-        public void Write3<T>(string propertyName, IEnumerable<T> items)
+        public void WriteValues<T>(string propertyName, IEnumerable<T> items)
         {
             if (OmitNullProperties && items == null)
             {
