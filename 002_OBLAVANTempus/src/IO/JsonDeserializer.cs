@@ -52,8 +52,7 @@ namespace OBLAVAN.Tempus.IO
             var deserializer = new JsonDeserializer(jobj, type);
             // The root object is taken from the "Content" property of the file; the header fields
             // around it are not part of the object graph.
-            var x = deserializer.Deserialize((JObject)jobj["Content"], typeof(T));
-            return (T)x;
+            return (T)deserializer.Deserialize((JObject)jobj["Content"], typeof(T));
         }
         public static IEnumerable<T> ParseArray<T>(string source, string? type = null)
            where T : ISerializable
@@ -170,7 +169,7 @@ namespace OBLAVAN.Tempus.IO
             if (token is not JObject child || child.Type == JTokenType.Null)
                 return default;
 
-            return ReadChild<T>(token as JObject);
+            return ReadChild<T>(child);
         }
 
         private T? ReadChild<T>(JObject source)
