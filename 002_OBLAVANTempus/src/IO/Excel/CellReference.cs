@@ -42,8 +42,7 @@ namespace OBLAVAN.Tempus.IO.Excel
         private static int ParseColumnNumber(string columnName)
         {
             // letters in excel are base 26
-            var output = columnName.Aggregate(0, (total, x) => total * 26 + (x - 'A' + 1)) - 1;
-            return output;
+            return columnName.Aggregate(0, (total, x) => total * 26 + (x - 'A' + 1)) - 1;
         }
 
         /// <summary>
@@ -154,7 +153,7 @@ namespace OBLAVAN.Tempus.IO.Excel
             cell.DataType = new EnumValue<CellValues>(CellValues.InlineString);
             // Replaces any earlier value or inline string; the cell must exist.
             cell.CellValue = null;
-            cell.InlineString = new InlineString(new Text(value.ToString()));
+            cell.InlineString = new InlineString(new Text(value));
         }
 
         public void SetValue(SheetData sheet, System.DateTime value)

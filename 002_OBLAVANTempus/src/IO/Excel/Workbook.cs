@@ -15,8 +15,7 @@ namespace OBLAVAN.Tempus.IO.Excel {
         private SharedStringTable _sharedStrings;
 
         public static Workbook Open(System.IO.Stream stream, bool writable = false) {
-            var workbook = new Workbook(SpreadsheetDocument.Open(stream, writable));
-            return workbook;
+            return new Workbook(SpreadsheetDocument.Open(stream, writable));
         }
 
         /// <summary>
@@ -77,12 +76,10 @@ namespace OBLAVAN.Tempus.IO.Excel {
         }
 
         internal IEnumerable<IEnumerable<string>> ReadTable(SheetData data, int columns, int columnOffset, int rowOffset = 0) {
-            var output = data.Elements<Row>()
+            return data.Elements<Row>()
                 .Skip(rowOffset)
                 .TakeWhile(x => !RowIsEmpty(x, columns, columnOffset))
                 .Select(x => EnumerateCells(x, columnOffset, columns));
-
-            return output;
         }
 
         private static bool RowIsEmpty(Row row, int cells, int cellOffset = 0) {
@@ -101,12 +98,10 @@ namespace OBLAVAN.Tempus.IO.Excel {
             var lookup = row.Elements<Cell>().ToDictionary(x => x.CellReference, x => ReadCellValue(x));
             var reference = new CellReference(0, (int)row.RowIndex.Value);
 
-            var output = Enumerable.Range(offset, count)
+            return Enumerable.Range(offset, count)
                 .Select(x => lookup.TryGetValue(reference.AddColumn(x).Reference, out var value)
                     ? value
                     : null);
-
-            return output;
         }
 
         /// <summary>
@@ -126,9 +121,7 @@ namespace OBLAVAN.Tempus.IO.Excel {
             // Null when the sheet, row or cell is not present.
             var sheet = FindSheet(reference.Sheet);
             var row = sheet?.Elements<Row>().FirstOrDefault(x => (x.RowIndex ?? 0) == reference.Row);
-            var cell = row?.Elements<Cell>().FirstOrDefault(x => x.CellReference == reference.RelativeToSheet);
-
-            return cell;
+            return row?.Elements<Cell>().FirstOrDefault(x => x.CellReference == reference.RelativeToSheet);
         }
 
         /// <summary>
