@@ -259,7 +259,7 @@ namespace OBLAVAN.Tempus.IO.Excel.Finals
         /// This overload assigns only its own parameter, so the caller never receives the Attempt;
         /// only the bool return carries the result.
         /// </summary>
-        private static bool TryParseDate(string date, Attempt attempt) { var test = TryParseDate(date); attempt = test; return (bool)attempt; }
+        private static bool TryParseDate(string date, Attempt attempt) { attempt = TryParseDate(date); return (bool)attempt; }
         private static Attempt<DateTime> TryParseDate(string date)
         {
             // A plain number is read as an Excel serial day, for example 45000 becomes
@@ -320,17 +320,17 @@ namespace OBLAVAN.Tempus.IO.Excel.Finals
             // Seed columns are taken to alternate distance, time, distance, time, starting at the
             // first distance column and ending at the last time column.
             var firstSeed = columnsArray.First(x => x.Item2 == SkaterColumn.SeedDistance).Item1;
-            var lastDistance = columnsArray.Last(x => x.Item2 == SkaterColumn.SeedTime).Item1;
+            var lastSeed = columnsArray.Last(x => x.Item2 == SkaterColumn.SeedTime).Item1;
 
             // A time column at or before the first distance means the pairing below would put
             // times into the wrong slots.
-            if (lastDistance <= firstSeed)
+            if (lastSeed <= firstSeed)
             {
                 throw new Exception("Seed time / distance columns are out of order");
             }
 
             // Row numbers in errors start at 1 and go up by one per data row read from the table.
-            var skipHeaderRows = 1;
+            var rowNumber = 1;
             // The table is read only as wide as the right-most mapped column, and every cell is
             // trimmed, so "row[x.Item1]" stays inside the row.
             foreach (var row in Workbook.ReadTable(Sheet, 
@@ -339,11 +339,11 @@ namespace OBLAVAN.Tempus.IO.Excel.Finals
             )
             {
                 Competition.Skaters.Add(ParseSkater(
-                    skipHeaderRows++,
+                    rowNumber++,
                     columnsArray.Select(x =>
                     (
                         x.Item2,
-                        ParseIndex(x.Item1, firstSeed, lastDistance),
+                        ParseIndex(x.Item1, firstSeed, lastSeed),
                         row[x.Item1]
                     ))
                 ));
@@ -373,7 +373,7 @@ namespace OBLAVAN.Tempus.IO.Excel.Finals
 
         private Skater ParseSkater(int rowNumber, IEnumerable<(SkaterColumn column, int parsedIndex, string item)> data)
         {
-            var row = new SkaterRow(rowNumber++);
+            var row = new SkaterRow(rowNumber);
             foreach (var (column, i, item) in data)
             {
                 // Whitespace cells leave the property null, and the rest of the parse treats null
