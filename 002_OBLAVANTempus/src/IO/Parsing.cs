@@ -23,7 +23,7 @@ public static class Parsing
   /// Keys are upper-cased abbreviations and shorthands; ToDictionary throws at type load if any two
   /// rounds share a key.
   /// </summary>
-  private static Dictionary<string, OBLAVAN.Tempus.Formats.Progression.Round> RoundAbbreviations { get; } = 
+  private static Dictionary<string, Round> RoundAbbreviations { get; } = 
     RoundExtensions.AllRounds.Select(x => (x, x.ToAbbreviation().ToString()))
     .Concat(RoundExtensions.AllRounds.Select(x => (x, x.ToShorthand())))
     .ToDictionary(x => x.Item2.ToUpper(), x => x.x);

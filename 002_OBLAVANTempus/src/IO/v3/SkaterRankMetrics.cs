@@ -49,13 +49,11 @@ public class SkaterRankMetrics : ISerializable, IComparable<SkaterRankMetrics>
 
     private static object? Compute(RankingFactor factor, Context context)
     {
-        var rnd = Env.Random;
-
         if (factor.Randomize is true)
         {
             // A random factor ignores Level and Metric, so it must be checked before Level is read
             // below.
-            return rnd.Next();
+            return Env.Random.Next();
         }
 
         var level = factor.Level!.Value;
@@ -262,7 +260,7 @@ public class SkaterRankMetrics : ISerializable, IComparable<SkaterRankMetrics>
 
             // Points and Block are better when larger, so their comparison is inverted; every
             // other metric ranks the lowest value first.
-            if (current.factor.Metric!.HasValue)
+            if (current.factor.Metric.HasValue)
             {
                 if (SortDescending.Contains(current.factor.Metric.Value))
                 {
