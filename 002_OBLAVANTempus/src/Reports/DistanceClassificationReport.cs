@@ -18,7 +18,7 @@ public class DistanceClassificationReport : Report
     private static readonly MetricSelector _pointSelector = new MetricSelector(MetricLevel.Distance,
         MetricType.Points, MetricAggregate.Sum);
 
-    public static new DistanceClassificationReport Generate(ProgressionDistance distance) =>
+    public static DistanceClassificationReport Generate(ProgressionDistance distance) =>
         new(distance.Division.Division.Competition.Name, distance.Name, distance.Rounds.Select(x => x.Type),
             GenerateRows(distance));
 

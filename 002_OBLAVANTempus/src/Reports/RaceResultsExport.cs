@@ -6,7 +6,7 @@ namespace OBLAVAN.Tempus.Reports
 {
 	public class RaceResultsExport : Report, ICsvReport
 	{
-		public static new RaceResultsExport Load(File file)
+		public static RaceResultsExport Load(File file)
 			=> Load<RaceResultsExport>(file);
 
 		public List<RaceResult> Races { get; set; }

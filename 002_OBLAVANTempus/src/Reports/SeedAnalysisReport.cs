@@ -9,7 +9,7 @@ namespace OBLAVAN.Tempus.Reports;
 
 public class SeedAnalysisReport : Report, ICsvReport, IFixedWidthReport
 {
-	public new static SeedAnalysisReport Load(File file) =>
+	public static SeedAnalysisReport Load(File file) =>
 		Report.Load<SeedAnalysisReport>(file);
 
 	/// <summary>
