@@ -24,28 +24,24 @@ public class TimeClassificationReport : Report
 
     public static TimeClassificationReport Generate(Competition competition, IEnumerable<Formats.Progression.ProgressionDivision> divisions)
     {
-        var report = new TimeClassificationReport(competition.Name, divisions.Select(CreateDivision));
-
-        return report;
+        return new TimeClassificationReport(competition.Name, divisions.Select(CreateDivision));
     }
 
     static Division CreateDivision(Formats.Progression.ProgressionDivision division)
     {
         // Races of the same length within a division are merged, so a skater's best time counts
         // across all of them and each length appears once.
-        var report = new Division(division.Division.Name,
+        return new Division(division.Division.Name,
             division.Distances.Select(x => x.Meters).Distinct()
                 .Select(x => CreateDistance(x, division.Distances.Where(y => y.Meters == x).SelectMany(y => y.AllResults)))
                 .ToList());
-
-        return report;
     }
 
     static Distance CreateDistance(int meters, IEnumerable<RaceResult> results)
     {
         // Results without an official time are dropped before grouping, so a skater with no
         // official time is left out of the distance entirely.
-        var report = new Distance(meters,
+        return new Distance(meters,
             results
                 .Where(x => x.OfficialTime != null)
                 .GroupBy(x => x.Skater)
@@ -53,15 +49,11 @@ public class TimeClassificationReport : Report
                 .OrderBy(x => x.Time)
                 .Select((x, y) => CreateSkater(x.Skater, y+1, x.Time))
                 .ToList());
-
-        return report;
     }
 
     static Skater CreateSkater(Tempus.Skater skater, int rank, TimeSpan time)
     {
-        var report = new Skater(rank, skater.Number, skater.DisplayName, time);
-
-        return report;
+        return new Skater(rank, skater.Number, skater.DisplayName, time);
     }
 
     public string? CompetitionName { get; set; }

@@ -16,7 +16,7 @@ public class TimerCardReport : Report
     /// </summary>
     public static TimerCardReport Generate(ProgressionRace race)
     {
-        var result = new TimerCardReport()
+        return new TimerCardReport()
         {
             CompetitionName = race.Event.Competition.Name,
             EventName = race.Event.Name,
@@ -29,20 +29,16 @@ public class TimerCardReport : Report
                 .ToList(),
             FileName = $"Race {race.Number} Time Cards"
         };
-
-        return result;
     }
 
     static Skater CreateSkater(SkaterAssignment assignment)
     {
-        var result = new Skater()
+        return new Skater()
         {
             Number = assignment.Skater.Number!.Value,
             Position = assignment.Position,
             Name = assignment.Skater.DisplayName
         };
-
-        return result;
     }
 
     public string? CompetitionName { get; set; }
