@@ -60,7 +60,7 @@ public class DistanceClassificationReport : Report
         if (result.FinishPlace == null)
             return string.Empty; 
             
-        var race = result?.Race as ProgressionRace;
+        var race = result.Race as ProgressionRace;
         // The place is prefixed with the group letter except in non-final rounds of elimination
         // distances, where the plain place is shown; results not from a progression race also show
         // the plain place.

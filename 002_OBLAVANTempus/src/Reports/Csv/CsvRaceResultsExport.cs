@@ -61,7 +61,7 @@ internal class CsvRaceResultsExport : CsvReportViewModel
             csv.AppendLine();
         }
 
-        return csv.ToString() ?? string.Empty;
+        return csv.ToString();
     }
 
     private void Append(StringBuilder sb, int value)
