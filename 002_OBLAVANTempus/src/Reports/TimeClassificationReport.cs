@@ -63,7 +63,7 @@ public class TimeClassificationReport : Report
     {
         CompetitionName = competitionName;
         Divisions = divisions.ToList();
-        FileName = $"Time Classification";
+        FileName = "Time Classification";
     }
 
     public record Division(string? Name, List<Distance> Distances);

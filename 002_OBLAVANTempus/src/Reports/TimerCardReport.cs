@@ -65,13 +65,13 @@ public class TimerCardReport : Report
         /// Only positions 1 to 3 get their own suffix; every other position gets "th", so 21 prints
         /// as "21th".
         /// </summary>
-        public string Nth => $"{Position switch
+        public string Nth => Position switch
         {
             3 => "3rd",
             2 => "2nd",
             1 => "1st",
             _ => $"{Position}th"
-        }}";
+        };
     }
 
     /// <summary>

@@ -22,14 +22,14 @@ public class FixedWidthLaneReport : FixedWidthReportViewModel
 
         if (IncludeHeader)
         {
-            result.AppendLine($"Seed Report");
+            result.AppendLine("Seed Report");
             result.AppendLine(Report!.RoundName);
             result.AppendLine();
         }
 
         // The header words follow the column order of the rows below, which put seeds before
         // group and heat.
-        result.Append($"#    Pos  ");
+        result.Append("#    Pos  ");
 
         foreach (var source in Report!.SeedSources)
         {

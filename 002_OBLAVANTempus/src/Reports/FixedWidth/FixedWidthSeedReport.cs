@@ -24,12 +24,12 @@ public class FixedWidthSeedReport : FixedWidthReportViewModel
 
         if (IncludeHeader)
         {
-            result.AppendLine($"Seed Report");
+            result.AppendLine("Seed Report");
             result.AppendLine(Report!.RoundName);
             result.AppendLine();
         }
 
-        result.Append($"#    Grp  Heat ");
+        result.Append("#    Grp  Heat ");
 
         foreach (var source in Report!.Selectors)
         {
