@@ -52,12 +52,12 @@ public class DistanceClassificationAnalysisReport : Report, ICsvReport
         // ranked skaters always find an entry; a duplicate skater would make ToDictionary throw.
         var points = allSkaters.Select(x => (x, ((DecimalMetric)_pointSelector.Execute(x, new SelectorContext(distance)))
             .Value.First())).ToDictionary(x => x.x, x => x.Item2);
-        foreach (var skater in sortedSkaters)
+        foreach (var rank in sortedSkaters)
         {
             // Throws if a ranked skater has no number.
-            yield return new Row(skater.Rank, skater.Skater.Number!.Value, skater.Skater.AbbreviatedName,
-                skater.Skater.Club?.Name ?? skater.Skater.Affiliation, skater.Skater.Tags.Join(", "),
-                points[skater.Skater], skater.Factors?.Select(x => x.Text).ToList() ?? new());
+            yield return new Row(rank.Rank, rank.Skater.Number!.Value, rank.Skater.AbbreviatedName,
+                rank.Skater.Club?.Name ?? rank.Skater.Affiliation, rank.Skater.Tags.Join(", "),
+                points[rank.Skater], rank.Factors?.Select(x => x.Text).ToList() ?? new());
         }
     }
 

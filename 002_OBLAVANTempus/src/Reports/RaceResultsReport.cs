@@ -21,11 +21,11 @@ public class RaceResultsReport : Report, ICsvReport
     /// </summary>
     private RaceResultsReport() { }
 
-    private RaceResultsReport(string competitionName, string eventName, IEnumerable<Group> rounds, int eventNumber, string fileName)
+    private RaceResultsReport(string competitionName, string eventName, IEnumerable<Group> groups, int eventNumber, string fileName)
     {
         CompetitionName = competitionName;
         EventName = eventName;
-        Groups = rounds.ToList();
+        Groups = groups.ToList();
         EventNumber = eventNumber;
         FileName = fileName;
     }

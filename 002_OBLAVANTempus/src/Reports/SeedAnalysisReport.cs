@@ -45,7 +45,7 @@ public class SeedAnalysisReport : Report, ICsvReport, IFixedWidthReport
 		var i = 0;
 		foreach(var skater in ranked) {
 			var previousGroup = round.FindPreviousGroup(skater);
-			var thisRace = assignments.GetValueOrDefault(skater);
+			var assignment = assignments.GetValueOrDefault(skater);
 			// Rank keeps counting across both loops, so excluded skaters sort after every seeded
 			// skater within the same (null) group.
 			yield return new Seeding
@@ -53,9 +53,9 @@ public class SeedAnalysisReport : Report, ICsvReport, IFixedWidthReport
 				Number: skater.Number,
 				Name: skater.DisplayName,
 				Factors: round.PlacementSeeds[skater].Factors.Select(x => x.Text).ToArray(),
-				OriginalHeat: thisRace?.OriginalHeat,
-				Heat: thisRace?.Race?.Heat,
-				Group: thisRace?.Race?.Group?.Letter,
+				OriginalHeat: assignment?.OriginalHeat,
+				Heat: assignment?.Race?.Heat,
+				Group: assignment?.Race?.Group?.Letter,
 				PreviousGroup: previousGroup?.ShorthandName,
 				PreviousStatus: previousGroup?.Results.First(x => x.Skater == skater).StatusText,
 				Rank: i++
@@ -63,7 +63,7 @@ public class SeedAnalysisReport : Report, ICsvReport, IFixedWidthReport
 		}
 
 		// EXCLUDED SKATERS
-		var seedSources = new string[round.Settings.Seeding.Count];
+		var emptyFactors = new string[round.Settings.Seeding.Count];
 		// Exclusions are listed only for non-elimination rounds. Their Factors array is sized to
 		// the seeding selector count and left all null, so CSV rows keep the same column count as
 		// seeded skaters.
@@ -73,7 +73,7 @@ public class SeedAnalysisReport : Report, ICsvReport, IFixedWidthReport
 				(
 					Number: exclusion.Skater.Number,
 					Name: exclusion.Skater.DisplayName,
-					Factors: seedSources,
+					Factors: emptyFactors,
 					OriginalHeat: null,
 					Heat: null,
 					Group: null,

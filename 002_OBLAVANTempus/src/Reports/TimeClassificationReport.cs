@@ -47,7 +47,7 @@ public class TimeClassificationReport : Report
                 .GroupBy(x => x.Skater)
                 .Select(x => (Skater: x.Key, Time: x.Min(y => y.OfficialTime!.Value)))
                 .OrderBy(x => x.Time)
-                .Select((x, y) => CreateSkater(x.Skater, y+1, x.Time))
+                .Select((x, index) => CreateSkater(x.Skater, index+1, x.Time))
                 .ToList());
     }
 
