@@ -18,7 +18,7 @@ public class DistanceClassificationReport : Report
     private static readonly MetricSelector _pointSelector = new MetricSelector(MetricLevel.Distance,
         MetricType.Points, MetricAggregate.Sum);
 
-    public static new DistanceClassificationReport Generate(ProgressionDistance distance) =>
+    public static DistanceClassificationReport Generate(ProgressionDistance distance) =>
         new(distance.Division.Division.Competition.Name, distance.Name, distance.Rounds.Select(x => x.Type),
             GenerateRows(distance));
 
@@ -60,7 +60,7 @@ public class DistanceClassificationReport : Report
         if (result.FinishPlace == null)
             return string.Empty; 
             
-        var race = result?.Race as ProgressionRace;
+        var race = result.Race as ProgressionRace;
         // The place is prefixed with the group letter except in non-final rounds of elimination
         // distances, where the plain place is shown; results not from a progression race also show
         // the plain place.

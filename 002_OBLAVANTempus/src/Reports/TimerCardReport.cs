@@ -16,7 +16,7 @@ public class TimerCardReport : Report
     /// </summary>
     public static TimerCardReport Generate(ProgressionRace race)
     {
-        var result = new TimerCardReport()
+        return new TimerCardReport()
         {
             CompetitionName = race.Event.Competition.Name,
             EventName = race.Event.Name,
@@ -29,20 +29,16 @@ public class TimerCardReport : Report
                 .ToList(),
             FileName = $"Race {race.Number} Time Cards"
         };
-
-        return result;
     }
 
     static Skater CreateSkater(SkaterAssignment assignment)
     {
-        var result = new Skater()
+        return new Skater()
         {
             Number = assignment.Skater.Number!.Value,
             Position = assignment.Position,
             Name = assignment.Skater.DisplayName
         };
-
-        return result;
     }
 
     public string? CompetitionName { get; set; }
@@ -69,13 +65,13 @@ public class TimerCardReport : Report
         /// Only positions 1 to 3 get their own suffix; every other position gets "th", so 21 prints
         /// as "21th".
         /// </summary>
-        public string Nth => $"{Position switch
+        public string Nth => Position switch
         {
             3 => "3rd",
             2 => "2nd",
             1 => "1st",
             _ => $"{Position}th"
-        }}";
+        };
     }
 
     /// <summary>
