@@ -57,10 +57,10 @@ public class Competition : ISerializable, IInheritable<Rules>
       Directory                   defaults,
       SheetTypes                  sheets = SheetTypes.All)
    {
-      using var x = source.OpenRead();
+      using var stream = source.OpenRead();
       return LoadXml
       (
-         x,
+         stream,
          defaults,
          sheets
       );
