@@ -28,7 +28,7 @@ namespace OBLAVAN.Tempus
 
         public static bool IsTempus(Directory directory) => _nameParser.IsMatch(directory.Name);
 
-        public static bool IsTempus(File directory) => _nameParser.IsMatch(directory.NameLessExtension);
+        public static bool IsTempus(File file) => _nameParser.IsMatch(file.NameLessExtension);
 
         public static bool IsTempus(string name)
         {
@@ -242,8 +242,8 @@ namespace OBLAVAN.Tempus
             if (Installed?.Version == Version)
                 throw new Exception("Already installed");
 
-            using (var ms = ArchiveFile.OpenRead())
-            using (var zip = new ZipArchive(ms, ZipArchiveMode.Read, false))
+            using (var stream = ArchiveFile.OpenRead())
+            using (var zip = new ZipArchive(stream, ZipArchiveMode.Read, false))
             {
                 Env.MachineSettings.InstalledVersionDirectory = Env.PackageDirectory.GetDirectory($"Tempus-{this}").PathedName;
                 zip.ExtractToDirectory(Env.MachineSettings.InstalledVersionDirectory, true);
