@@ -116,7 +116,7 @@ namespace OBLAVAN.Tempus
                 Times.Add(new TimedResult(TimingMethod.FinishLynx, result.FinishTime.Value));
             }
 
-            if ((result.Status != null))
+            if (result.Status != null)
             {
                 // ADV marks official advancement and is also looked up as a sanction abbreviation;
                 // a matching rule code adds a sanction too.
@@ -213,7 +213,7 @@ namespace OBLAVAN.Tempus
                 && o.Times.SequenceEqual(Times)
                 && o.Sanctions.SequenceEqual(Sanctions)
                 && (o.FinishPlace == FinishPlace)
-                && ((int?)o.AdvancedToGroup == (int?)AdvancedToGroup)
+                && (o.AdvancedToGroup == AdvancedToGroup)
                 && o.IsAdvancedByOfficial == IsAdvancedByOfficial
                 && o.IsDirectQualifier == IsDirectQualifier
                 && o.IsExtraQualifier == IsExtraQualifier

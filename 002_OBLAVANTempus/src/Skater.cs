@@ -172,8 +172,8 @@ namespace OBLAVAN.Tempus
             json.Write(nameof(DateOfBirth), DateOfBirth);
             json.Write(nameof(Affiliations), Affiliations);
             json.Write(nameof(Tags), Tags.ToArray());
-            json.Write("SeedTimesKeys", SeedTimes.Keys.Cast<int>().ToArray());
-            json.Write("SeedTimesValues", SeedTimes.Values.Cast<TimeSpan>().ToArray());
+            json.Write("SeedTimesKeys", SeedTimes.Keys.ToArray());
+            json.Write("SeedTimesValues", SeedTimes.Values.ToArray());
             json.Write(nameof(IsOBLAVANMembershipValid), IsOBLAVANMembershipValid);
             json.Write(nameof(IsClubMembershipValid), IsClubMembershipValid);
             json.Write(nameof(EMailAddress), EMailAddress);

@@ -58,7 +58,7 @@ public class Presets : ISerializable
     public void SerializeTo(JsonSerializer json)
     {
         json.Write(nameof(Organizations), Organizations.AsEnumerable());
-        json.Write(nameof(PointSchedules), PointSchedules.Values.Cast< PointSchedule >());
+        json.Write(nameof(PointSchedules), PointSchedules.Values);
         json.Write(nameof(QualificationTables), QualificationTables);
         // Rules are kept as their source JSON in one compact string under RuleSource; Deserialize
         // parses it back.
