@@ -20,23 +20,23 @@ public class Presets : ISerializable
         var points = await PointSchedule.LoadAsync(settingsDirectory.GetFile("Points.json"));
         // ToDictionary throws on two schedules with the same Name, so names in Points.json must be
         // unique.
-        var ps = points.ToDictionary(x => x.Name);
+        var pointSchedules = points.ToDictionary(x => x.Name);
         var orgs = await Organizations.LoadAsync(settingsDirectory.GetFile("Organizations.json"));
-        var q = (await QualificationTable.LoadAsync(settingsDirectory.GetFile("QualificationTables.txt"))).ToList();
-        var rules = await RuleGenerator.LoadAsync(settingsDirectory.GetFile("Rules.json"), ps);
+        var qualificationTables = (await QualificationTable.LoadAsync(settingsDirectory.GetFile("QualificationTables.txt"))).ToList();
+        var rules = await RuleGenerator.LoadAsync(settingsDirectory.GetFile("Rules.json"), pointSchedules);
 
-        return new Presets(orgs, ps, q, rules);
+        return new Presets(orgs, pointSchedules, qualificationTables, rules);
     }
 
     public static Presets Load(Directory settingsDirectory)
     {
         var points = PointSchedule.Load(settingsDirectory.GetFile("Points.json"));
-        var ps = points.ToDictionary(x => x.Name);
+        var pointSchedules = points.ToDictionary(x => x.Name);
         var orgs = Organizations.Load(settingsDirectory.GetFile("Organizations.json"));
         var qualificationTables = QualificationTable.Load(settingsDirectory.GetFile("QualificationTables.txt")).ToList();
-        var rules = RuleGenerator.Load(settingsDirectory.GetFile("Rules.json"), ps);
+        var rules = RuleGenerator.Load(settingsDirectory.GetFile("Rules.json"), pointSchedules);
 
-        return new Presets(orgs, ps, qualificationTables, rules);
+        return new Presets(orgs, pointSchedules, qualificationTables, rules);
     }
 
     /// <summary>
