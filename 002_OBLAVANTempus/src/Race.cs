@@ -41,7 +41,7 @@ namespace OBLAVAN.Tempus
         /// </summary>
         public static IEnumerable<T> DistributeBySerpentine<T>(IEnumerable<T> items, int races)
         {
-            return items.Select((x, y) => (x, y + 1)).OrderBy(x => ComputeRaceBySerpentine(x.Item2, races)).Select(x => x.x);
+            return items.Select((item, index) => (item, rank: index + 1)).OrderBy(x => ComputeRaceBySerpentine(x.rank, races)).Select(x => x.item);
         }
 
         public virtual void SerializeTo(JsonSerializer json)
