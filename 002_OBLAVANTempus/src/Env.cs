@@ -172,13 +172,13 @@ namespace OBLAVAN.Tempus
                 var repoDirectory = OsDirectory.CurrentExecuting.Traverse(x => x.ParentDirectory)
                     .First(x => x.ContainsFile("Tempus.sln"));
 
-                var tempusDirectory = repoDirectory.GetDirectory("..\\Working\\Reports");
+                var reportsDirectory = repoDirectory.GetDirectory("..\\Working\\Reports");
                 // The report folder is seeded once from the web assets, so later runs keep
                 // whatever is already there.
-                if (!tempusDirectory.Exists())
+                if (!reportsDirectory.Exists())
                 {
                     var webDirectory = repoDirectory.GetDirectory("OBLAVAN.Tempus.Reports.Blazor\\wwwroot");
-                    webDirectory.CopyTo(tempusDirectory, true, true);
+                    webDirectory.CopyTo(reportsDirectory, true, true);
                 }
 
                 var competitionDirectory = repoDirectory.GetDirectory("..\\Working\\Competitions");
@@ -189,7 +189,7 @@ namespace OBLAVAN.Tempus
                 // getters built on them give null.
                 MachineSettings = new MachineSettings
                 {
-                    ReportGenerationDirectory = tempusDirectory.PathedName,
+                    ReportGenerationDirectory = reportsDirectory.PathedName,
                     DefaultsDirectory = repoDirectory.GetDirectory("..\\Assets\\Defaults").PathedName
                 };
 
