@@ -31,7 +31,7 @@ public class Division : ISerializable
    /// Appends only an apostrophe after a trailing lowercase 's'. Example: "Juniors" gives
    /// "Juniors'" and "Open" gives "Open's". Throws when Name is null.
    /// </summary>
-   public           String?     PosessiveName
+   public           String?     PossessiveName
    {
       get => this.Name!.EndsWith('s')
          ? this.Name + "'"

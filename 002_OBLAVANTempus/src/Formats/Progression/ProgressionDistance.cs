@@ -79,7 +79,7 @@ public class ProgressionDistance: ISerializable, IInheritable<Rules>, IInheritab
         private set;
     } = new ();
 
-    public string Name => IsSuperFinal ? $"{Division.Division.PosessiveName} {Meters} Super Final" : Iteration != 1 ? $"{Division.Division.PosessiveName} {Meters} (#{Iteration})" : $"{Division.Division.PosessiveName} {Meters}";
+    public string Name => IsSuperFinal ? $"{Division.Division.PossessiveName} {Meters} Super Final" : Iteration != 1 ? $"{Division.Division.PossessiveName} {Meters} (#{Iteration})" : $"{Division.Division.PossessiveName} {Meters}";
 
     /// <summary>
     /// The position among same-length distances that are not super finals, starting at 1. For

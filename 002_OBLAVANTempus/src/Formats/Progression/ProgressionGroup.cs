@@ -120,11 +120,11 @@ namespace OBLAVAN.Tempus.Formats.Progression
             {
                 if (!IsOnlyGroupInRound)
                 {
-                    return $"{Round.Distance.Division.Division.PosessiveName} {Round.Distance.Meters} {Letter} {RoundExtensions.ToFormattedString(Round.Type)}";
+                    return $"{Round.Distance.Division.Division.PossessiveName} {Round.Distance.Meters} {Letter} {RoundExtensions.ToFormattedString(Round.Type)}";
                 }
                 else
                 {
-                    return $"{Round.Distance.Division.Division.PosessiveName} {Round.Distance.Meters} {RoundExtensions.ToFormattedString(Round.Type)}";
+                    return $"{Round.Distance.Division.Division.PossessiveName} {Round.Distance.Meters} {RoundExtensions.ToFormattedString(Round.Type)}";
                 }
             }
         }
